@@ -52,6 +52,10 @@ public static class Loc
 
     public static string T(string key, IReadOnlyDictionary<string, object> args) => Substitute(T(key), args);
 
+    // T(key, ("name", value), …) substitutes like T(key, dict).
+    public static string T<TValue>(string key, params (string Name, TValue Value)[] args) =>
+        T(key, args.ToDictionary(a => a.Name, a => (object)a.Value!));
+
     // Plural by language: whichever of one/few/many the form for n selects;
     // missing forms fall back to many, then one, then Russian, then the
     // plain T(key). n is always substituted for {n}.

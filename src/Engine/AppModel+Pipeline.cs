@@ -52,11 +52,11 @@ public sealed partial class AppModel {
     public static ProcessSettings FormatFittingStock(ProcessSettings old, ProcessSettings nv, ProfileStore store) {
         // Only a real change to a known, non-instant stock can move the format.
         if (nv.Stock == old.Stock || store.Load("films", nv.Stock) is not {} film
-            || ProfileFacts.IsInstant(film.AsJsonObject())) return nv;
+            || ProfileFacts.IsInstant(film)) return nv;
         // The wanted format is the current option, else the film's default, else "135", normalised
         // together with the frame size.
-        var want = ProfileFacts.NormalizeFormat(ZJson.Str(nv.Options.O, "format") ?? ProfileFacts.FormatDefault(film.AsJsonObject()) ?? "135", ZJson.Str(nv.Options.O, "frame_size")).Item1;
-        var allowed = ProfileFacts.AllowedFormats(film.AsJsonObject());
+        var want = ProfileFacts.NormalizeFormat(ZJson.Str(nv.Options.O, "format") ?? ProfileFacts.FormatDefault(film) ?? "135", ZJson.Str(nv.Options.O, "frame_size")).Item1;
+        var allowed = ProfileFacts.AllowedFormats(film);
         // An empty allowed list means the stock restricts nothing.
         if (allowed.Contains(want) || allowed.Length == 0) return nv;
         var c = nv.Clone();

@@ -1,6 +1,4 @@
 using System.Collections;
-using Daltarel.Core.Commands;
-using Daltarel.Native;
 using Daltarel.Core.Model;
 using System.Text.Json.Nodes;
 

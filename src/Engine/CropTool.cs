@@ -345,11 +345,11 @@ public sealed class CropTool(AppModel m)
             if (Mode && Frame is { } f) return SessionTouched(f);
             // Outside the Library, only the cursor frame is a target. With no cursor, there are
             // none.
-            List<Guid> targets = tl.Screen != ScreenKind.Library
+            List<Guid> targets = tl.Screen != ScreenKind.Grid
                 ? tl.Cursor is { } c ? [c] : []
                 : tl.ActionTargets;
             // Ids with no matching frame are skipped.
-            return targets.Any(id => tl.Frames.FirstOrDefault(x => x.Id == id) is { } t && t.Crop is not null);
+            return targets.Any(id => tl.Project.Frames.FirstOrDefault(x => x.Id == id) is { } t && t.Crop is not null);
         }
     }
 
@@ -365,10 +365,10 @@ public sealed class CropTool(AppModel m)
     public void ResetTargets()
     {
         if (Mode && Frame is not null) { ResetInSession(); return; }
-        List<Guid> targets = tl.Screen != ScreenKind.Library
+        List<Guid> targets = tl.Screen != ScreenKind.Grid
             ? tl.Cursor is { } c ? [c] : []
             : tl.ActionTargets;
-        var resets = targets.Where(id => tl.Frames.FirstOrDefault(x => x.Id == id) is { } t && t.Crop is not null).ToList();
+        var resets = targets.Where(id => tl.Project.Frames.FirstOrDefault(x => x.Id == id) is { } t && t.Crop is not null).ToList();
         if (resets.Count == 0) return;
         // A single reset passes true to `SetCrop` itself. Several resets share one registered undo
         // entry that names their count, and each write passes false.
@@ -470,10 +470,7 @@ public sealed class CropTool(AppModel m)
         // The image-axis shift is turned back by the angle into the box's own axes before it moves
         // X and Y.
         var (ox, oy) = Native.RotOffsets(dx, dy, -angle);
-        var moved = c;
-        moved.X = c.X + ox / W;
-        moved.Y = c.Y + oy / H;
-        return moved;
+        return c with { X = c.X + ox / W, Y = c.Y + oy / H };
     }
 
     // Grows the rect to the largest one at the current aspect and angle.
@@ -505,7 +502,7 @@ public sealed class CropTool(AppModel m)
         var (w, h) = SourceSize(f);
         Rect Step(Rect r, double ddx, double ddy) =>
             ClampedToAngle(r, CropGeometry.Resized(r, handle, ddx, ddy, w, h, null, fromCentre, MinSidePx), w, h);
-        if (handle == CropHandle.Move)
+        if (handle == CropHandle.Body)
         {
             var cand = CropGeometry.Moved(start, dx, dy, w, h);
             SetRect(ClampedToAngle(start, cand, w, h));

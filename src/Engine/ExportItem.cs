@@ -4,7 +4,7 @@ namespace Daltarel.Core.Engine;
 
 /// Snapshot of one export request — everything needed to run it on the background thread, independent of the (possibly changed) UI state.
 public sealed record ExportItem(Guid Id, string Stem, string Path, Fingerprint? Fingerprint, string WbMode,
-    string RenderOptions, string CapsOptions, string Stock, string Lens, string? Paper, Crop? Crop, SourceStats Stats, (int w, int h)? Shape, OutputMetadata? Meta, string ProcessKey,
+    string RenderOptions, string CapsOptions, string Stock, string Lens, string? Paper, Crop? Crop, SourceStats Stats, (int W, int H)? Shape, OutputMetadata? Meta, string ProcessKey,
     Orient? Orient = null, string SrcExposure = "auto", bool? IsRaw = null);
 
 /// <summary>

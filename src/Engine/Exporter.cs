@@ -52,8 +52,8 @@ public sealed class Exporter
         // probes the file again under the job's own white balance.
         if (src != null && src.IsRaw && src.Wb != r.DecodeWb(f)) src = null;   // stale decode — probed below
         return new(f.Id, stem, path, f.Fingerprint, r.DecodeWb(f),
-                   ps == null ? null : CoreOptions.For(m.Project, f, r.CropGate, source: true)?.ToJsonString(),
-                   ps == null ? null : CoreOptions.For(m.Project, f, r.CropGate, source: false)?.ToJsonString(),
+                   ps == null ? null : CoreOptions.For(m.Project, f, r.CropGate, fullRaster: true)?.ToJsonString(),
+                   ps == null ? null : CoreOptions.For(m.Project, f, r.CropGate, fullRaster: false)?.ToJsonString(),
                    ps?.Stock, ps?.Lens, ps?.ResolvedPaper(m.Profiles),
                    f.Crop, src?.Stats,
                    src == null ? null : (src.FullWidth, src.FullHeight),
@@ -89,11 +89,11 @@ public sealed class Exporter
                     var master = Path.Combine(dir, job.Stem + ".jpg");
                     if (job.RenderOptions == null)
                     {
-                        var full = Native.LoadLinear(job.Path, job.WbMode);
+                        var full = Native.LoadLinear(job.Path, job.WbMode, false);
                         // Only raw originals get a source gain. Everything else is written at 1.0.
-                        double gain = full.IsRaw ? Native.SourceGain((double)job.SrcExposure, StatsOf(job, full)) : 1.0;
+                        double gain = full.IsRaw ? Native.SourceGain(job.SrcExposure, StatsOf(job, full)) : 1.0;
                         var view = FrameRender.OriginalView(job.Orient.GetValueOrDefault(), job.Crop, new LinearImage(full.Width, full.Height, full.Pixels), gain);
-                        ExportMath.WriteJpeg(master, view.Px, view.Width, view.Height, 95);
+                        ExportMath.WriteJpeg(master, view.Px, view.Width, view.Height, 95, job.Meta);
                         // No render → no GPU handle → nothing to watch.
                     }
                     else { RenderOne(job, master, opt, ref socialFallback); GpuWatch.Poll(); }
@@ -222,7 +222,7 @@ public sealed class Exporter
             if (gain != 1.0) node["_source_gain"] = gain;
             ro = node.ToJsonString();
         }
-        using var img = Native.Render(jpg.Px, jpg.Width, jpg.Height, ro, job.Stock, job.Lens, job.Paper ?? "");
+        using var img = Native.Render(jpg.Px, jpg.Width, jpg.Height, ro, job.Stock, job.Lens, job.Paper ?? "", null);
         // Channels are derived from the buffer length. For example, 4000×3000 pixels in 48,000,000
         // floats gives 4 channels.
         int ch = (int)(img.Length / (img.Width * (long)img.Height));

@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Threading;
-using Daltarel.Core.Native;
+using static Daltarel.Core.Native;
 
 namespace Daltarel.Core.Engine;
 
@@ -91,6 +91,16 @@ public sealed class KeyedRenderer : IDisposable {
         _wake.Set();
     }
 
+    /// <summary>Drops the pending request of <paramref name="key"/> and posts its Stale
+    /// verdict; a render of the key already in flight delivers its own.</summary>
+    public void Cancel(string key) {
+        lock (_lock) {
+            if (!_pending.Remove(key, out var p)) return;
+            _order.Remove(key);
+            Post(() => p.done(new Outcome.Stale()));
+        }
+    }
+
     private (string key, Request r, Action<Outcome> done)? Next() {
         lock (_lock) {
             if (_order.Count == 0) return null;
@@ -148,7 +158,7 @@ public sealed class KeyedRenderer : IDisposable {
             for (int i = 0; i < clamped.Length; i++) clamped[i] = Math.Clamp(r.Image[i], 0f, 1f);
             return new Output(null, clamped, r.Width, r.Height, sw.Elapsed.TotalSeconds);
         }
-        var img = Native.Native.Render(r.Image, r.Width, r.Height, r.OptionsJson,
+        var img = Native.Render(r.Image, r.Width, r.Height, r.OptionsJson,
                                        r.Stock, r.Lens, r.Paper, _cancel);
         // Size is taken from the native result, not from the request.
         return new Output(img, null, img.Width, img.Height, sw.Elapsed.TotalSeconds);

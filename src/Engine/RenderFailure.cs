@@ -1,5 +1,5 @@
 using System.Runtime.CompilerServices;
-using Native;
+using static Daltarel.Core.Native;
 using Daltarel.Core.Model;
 
 namespace Daltarel.Core.Engine;
@@ -19,8 +19,8 @@ public sealed record RenderFailure(FailureClass Class, string Message)
     /// </summary>
     public static RenderFailure Of(Exception e) => e switch
     {
-        NativeError { Status: NativeStatus.NotPorted } n => new(FailureClass.NotPorted, n.Message),
-        NativeError { Status: NativeStatus.WgpuDeviceLost } n => new(FailureClass.GpuLost, n.Message),
+        NativeError { Status: Native.NotPorted } n => new(FailureClass.NotPorted, n.Message),
+        NativeError { Status: Native.GpuLost } n => new(FailureClass.GpuLost, n.Message),
         _ => new(FailureClass.Other, e.Message),
     };
 }

@@ -51,8 +51,8 @@ public partial class ThumbService
                     // frame.
                     keep ??= _model.Project.Frames.SelectMany(g => new[]
                     {
-                        _render.ViewKeyOf(g, originalView: false),
-                        _render.ViewKeyOf(g, originalView: true),
+                        _render.ViewKeyOf(g, originals: false),
+                        _render.ViewKeyOf(g, originals: true),
                     }).ToHashSet();
                     if (!keep.Contains(prevKey)) doomed.Add(prevKey);
                 }

@@ -187,11 +187,11 @@ public sealed partial class ThumbService
         KeyedRenderer.Request req;
         if (_model.ShowOriginals)
         {
-            img = FrameRender.OriginalView(f, global, _render.OriginalGain(f), upToSize: true);
+            img = FrameRender.OriginalView(f, global, _render.OriginalGain(f), crop: true);
             req = new KeyedRenderer.Request(img.Px, img.Width, img.Height,
                 null, "", "", "");
         }
-        else req = _render.RequestFor(f, global, fork: false);
+        else req = _render.RequestFor(f, global, fullRaster: false);
         // Counts submissions, not finished renders.
         Renders++;
         _render.Renderer.Submit($"thumb:{f.Id}", req, o =>

@@ -236,7 +236,7 @@ public sealed class PresetDocument
                     throw new PresetError(Loc.T("preset.err.notNumber",
                         new System.Collections.Generic.Dictionary<string, object?> { ["key"] = k }));
                 // With a range of 0 to 100, 150 becomes 100 and the warning reads "k: 150 → 100".
-                var v = System.Math.Clamp(num, r.Lo, r.Hi);
+                var v = System.Math.Clamp(num, r.Min, r.Max);
                 if (v != num)
                 {
                     clamped.Add($"{k}: {Trim(num)} → {Trim(v)}");

@@ -22,7 +22,7 @@ public static class PresetSchema
 
     /// <summary>Blocks a file's format version may carry: a format-3 file never heard of the frame block and must not overwrite anything with it.</summary>
     public static PresetBlock[] BlocksInFormat(int format) => format < 4
-        ? PresetBlocks.Order.Where(b => b != PresetBlock.Frame).ToArray()
+        ? PresetBlocks.Order.Where(b => b != PresetBlock.Source).ToArray()
         : PresetBlocks.Order;
 
     /// <summary>

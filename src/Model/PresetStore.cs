@@ -121,7 +121,7 @@ public sealed class PresetStore
         // A built-in with no bytes gives an empty buffer, which goes to Decode unchanged.
         byte[] raw = e.Path is { } p ? File.ReadAllBytes(p)
                                      : _profiles.Bytes("presets", e.Id) ?? [];
-        var doc = PresetDocument.Validate(PresetDocument.Decode(raw), _profiles, imported: true);
+        var doc = PresetDocument.Validate(PresetDocument.Decode(raw), _profiles, allowEmbedded: true);
         doc.Builtin = e.Builtin;
         doc.Path = e.Path;
         return doc;
@@ -281,7 +281,7 @@ public sealed class PresetStore
         byte[] raw;
         try { raw = File.ReadAllBytes(src); }
         catch (IOException) { throw new PresetError(Loc.T("preset.err.unreadable", ("file", Path.GetFileName(src)))); }
-        var doc = PresetDocument.Validate(PresetDocument.Decode(raw), _profiles, imported: true);
+        var doc = PresetDocument.Validate(PresetDocument.Decode(raw), _profiles, allowEmbedded: true);
 
         string outcome = "added";
         string id = doc.Id;
@@ -292,7 +292,7 @@ public sealed class PresetStore
                 case PresetConflict.Ask:
                     // The byUser error lets the caller ask the user and call again with a chosen
                     // conflict mode.
-                    throw new PresetError(Loc.T("preset.idTaken", ("id", id)), byUser: true);
+                    throw new PresetError(Loc.T("preset.idTaken", ("id", id)), idTaken: true);
                 case PresetConflict.Cancel:
                     return new PresetImportResult("cancelled", id, null, doc.Warnings);
                 case PresetConflict.Copy:

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Daltarel.Core.Infra;
-using Daltarel.Core.Render;
 
 namespace Daltarel.Core.Model;
 

@@ -11,7 +11,7 @@ public static class ProjectOps
         {
             // Exposures under one second show as a reciprocal, e.g. 0.004 s gives "1/250".
             exposure = i.ExposureS >= 1
-                ? Loc.T("unit.seconds", new() { ["n"] = Fmt.Number(i.ExposureS, 2) })
+                ? Loc.T("unit.seconds", new Dictionary<string, object> { ["n"] = Fmt.Number(i.ExposureS, 2) })
                 : "1/" + Math.Round(1 / i.ExposureS).ToString(CultureInfo.InvariantCulture);
         }
         DateTime? dt = DateTime.TryParseExact(i.DateOriginal, "yyyy:MM:dd HH:mm:ss",

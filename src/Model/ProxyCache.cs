@@ -364,7 +364,7 @@ public static class ProxyCache
     }
 
     /// <summary>Remove the cold proxy-class files: those whose temperature under the
-    /// trim's model is foreign, cold or off, at all tiers; the rest stays.</summary>
+    /// trim's model is orphan, cold or dead, at all tiers; the rest stays.</summary>
     public static (int Count, long Bytes) ClearCold(double? now = null)
     {
         double current = now ?? (DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds;
@@ -378,8 +378,8 @@ public static class ProxyCache
             index.Keys.Where(k => !IsCurrent(k)).ToHashSet(), null, long.MaxValue,
             current, SessionStart);
         return Delete(until.Entries
-            .Where(e => ProxyTrim.TemperatureOf(e, until) is ProxyTrim.Temperature.Foreign
-                or ProxyTrim.Temperature.Cold or ProxyTrim.Temperature.Off)
+            .Where(e => ProxyTrim.TemperatureOf(e, until) is ProxyTrim.Temperature.Orphan
+                or ProxyTrim.Temperature.Cold or ProxyTrim.Temperature.Dead)
             .Select(e => e.Key), index);
     }
 
