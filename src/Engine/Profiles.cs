@@ -158,7 +158,7 @@ public sealed class RackVisibility
     public bool WbCustom =>
         !ProfileFacts.IsBW(Film)
         && Film["balance"] is JsonObject bal
-        && Math.Abs((bal.Dbl("illuminant_K") ?? 5500) - 5500) >= 1;
+        && Math.Abs((bal.Dbl("illuminant_k") ?? 5500) - 5500) >= 1;
 
     /// <summary>The raw sources' native exposure: a recorded WB position on the expose stage
     /// (#398).</summary>

@@ -290,7 +290,7 @@ public sealed class PresetStore
             switch (onConflict)
             {
                 case PresetConflict.Ask:
-                    // The byUser error lets the caller ask the user and call again with a chosen
+                    // The idTaken error lets the caller ask the user and call again with a chosen
                     // conflict mode.
                     throw new PresetError(Loc.T("preset.idTaken", ("id", id)), idTaken: true);
                 case PresetConflict.Cancel:
