@@ -19,7 +19,7 @@ public static class ProjectRegistry
         try
         {
             var rows = JsonSerializer.Deserialize<List<Entry>>(File.ReadAllBytes(FilePath), JsonSerializerOptions.Web) ?? [];
-            return rows.Where(e => e.Id != null).GroupBy(e => e.Id).ToDictionary(g => g.Key, g => g.Last());
+            return rows.ToDictionary(e => e.Id);
         }
         catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException)
         {

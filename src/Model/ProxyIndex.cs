@@ -65,7 +65,7 @@ public static class ProxyIndex
             var rows = JsonSerializer.Deserialize<List<Entry>>(File.ReadAllBytes(FilePath)) ?? [];
             return rows.ToDictionary(e => e.Key, StringComparer.Ordinal);
         }
-        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException or ArgumentException)
+        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException)
         {
             return new(StringComparer.Ordinal);
         }

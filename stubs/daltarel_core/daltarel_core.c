@@ -685,6 +685,7 @@ API int daltarel_load_linear(const char *path, const char *wb_mode, int fast, Bu
     if (gpu_gate(err)) { free(d); return ST_GPU_LOST; }
     int rc = decode_rgb8(d, n, &rgb, &w, &h, err);
     free(d);
+    if (rc == ST_NOT_PORTED) return fail(err, rc, "%s: not a JPEG or PNG file, which is all the stand-in decodes", path);
     if (rc) return rc;
     if (alloc_buf(out, w, h, err)) { free(rgb); return ST_NO_MEMORY; }
     float lut[256];

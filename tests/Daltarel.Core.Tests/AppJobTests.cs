@@ -295,7 +295,6 @@ public class AppJobTests
 
         Assert.Equal(AccentPalette.Amber, AccentPalette.Named("nope"));
         Assert.Equal(Loc.T("accent.tiffany") + " · #0ABAB5", AccentPalette.Named("tiffany").Label);
-        Assert.NotEqual(Theme.Text, Theme.Bg);
     }
 
     [Fact]

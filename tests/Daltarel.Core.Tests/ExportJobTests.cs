@@ -67,7 +67,8 @@ public class ExportJobTests
         Assert.False(Directory.Exists(Path.Combine(outDir, ExportMath.SocialDir)));
 
         Assert.Equal(2, Run(ex, jobs, outDir, social: true).Written);
-        Assert.True(File.Exists(ExportMath.SocialOutputPath(Path.Combine(outDir, "b.jpg"))));
+        var social = Native.DecodeBgra8(File.ReadAllBytes(ExportMath.SocialOutputPath(Path.Combine(outDir, "b.jpg"))));
+        Assert.Equal(ex.PlannedSize(m.Project.Frames[1]), (social.Width, social.Height));
     }
 
     [Fact]

@@ -102,6 +102,8 @@ public class LicenceJobTests(LicenceServer server) : IClassFixture<LicenceServer
         Assert.False(m.CheckDue());   // no licence, nothing to check
         m.MaybeCheckDaily(force: true);
         Assert.Null(_defaults.Get(LicenseModel.LastCheckKey));
+        await m.RunCheck();
+        Assert.True(m.IsLocked);
 
         var r = await m.Client.Check("L1", Machine, m.Release, m.Usage.QueryItems);
         Assert.Equal("unknown", r!.Status);
