@@ -39,6 +39,25 @@ public class CacheJobTests
         Assert.Equal((90, 60), (render.Shown!.Width, render.Shown.Height));
         lock (arrived) Assert.DoesNotContain((120, 80), arrived);
         Assert.Null(render.Failure);
+        WaitFor(() => render.ShownIsFine);   // the working tier follows the proxy
+
+        var f = m.Project.Frames[1];
+        var extras = 0;
+        render.ExtraArrived += () => Interlocked.Increment(ref extras);
+        m.OrientFrame(f.Id, OrientAction.Right);
+        render.RenderOriginal();
+        render.RenderCropSource();
+        var b = ProcessSettings.Neutral();
+        b.Options.Set("ev", 1.0);
+        render.RenderAb(b);
+        WaitFor(() => Volatile.Read(ref extras) == 3);
+        Assert.Equal((60, 90), (render.Original!.Width, render.Original.Height));
+        Assert.Equal((60, 90), (render.CropSource!.Width, render.CropSource.Height));
+        Assert.NotNull(render.AbImage);
+
+        m.SetCrop(f.Id, new Crop(0, 0, 0.5, 0.5, 0));
+        render.ProcessChanged();
+        WaitFor(() => render.Shown is { Width: 30, Height: 45 });
     }
 
     [Fact]

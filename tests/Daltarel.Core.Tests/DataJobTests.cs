@@ -10,7 +10,8 @@ public class DataJobTests
     static AppModel Develop(int frames)
     {
         var dir = Support.TempDir();
-        var m = new AppModel { Presets = new PresetStore(ProfileStore.Shared, Path.Combine(dir, "user")) };
+        var profiles = new ProfileStore(userRoot: Path.Combine(dir, "user"));
+        var m = new AppModel { Profiles = profiles, Presets = new PresetStore(profiles, Path.Combine(dir, "user")) };
         m.AddFiles(Enumerable.Range(0, frames).Select(i => Support.Jpeg(dir, $"f{i}.jpg", seed: i)).ToList());
         m.OpenFrame(m.Project.Frames[0].Id);
         return m;
@@ -77,7 +78,9 @@ public class DataJobTests
     {
         var m = Develop(2);
         var ps = m.Presets!;
-        m.Edit(s => { s.Stock = "color_tungsten_500"; s.Options.Set("ev", 0.7); });
+        var own = m.Profiles.SaveUserProfile("films", "own_film",
+            System.Text.Encoding.UTF8.GetBytes(File.ReadAllText(Path.Combine(ProfilesDir.Root, "films", "color_tungsten_500.json"))));
+        m.Edit(s => { s.Stock = "own_film"; s.Options.Set("ev", 0.7); });
         var path = m.SavePreset("Warm look");
         Assert.Equal("warm_look", Path.GetFileNameWithoutExtension(path));
         Assert.Equal("Warm look", m.Project.Frames[0].Process!.PresetName);
@@ -85,7 +88,7 @@ public class DataJobTests
         m.OpenFrame(m.Project.Frames[1].Id);
         m.ApplyPreset("warm_look");
         var second = m.Project.Frames[1].Process!;
-        Assert.Equal(("color_tungsten_500", 0.7), (second.Stock, second.Options.D("ev")));
+        Assert.Equal(("own_film", 0.7), (second.Stock, second.Options.D("ev")));
 
         Assert.True(m.RenamePreset("warm_look", " Warmer "));
         Assert.Equal("Warmer", ps.Document("warm_look").Name);
@@ -105,11 +108,14 @@ public class DataJobTests
         m.ExportPreset("warm_look", outDir);
         var file = Path.Combine(outDir, "warm_look.zpreset");
         Assert.True(File.Exists(file));
+        File.Delete(own);   // the exported file carries the user's own film
+        m.Profiles.Invalidate();
         var (added, lines) = await m.ImportPresets([file], _ => Task.FromResult<PresetConflict?>(PresetConflict.Copy));
         Assert.Equal(1, added);
         var copy = Assert.Single(ps.Entries().Select(e => e.Id), id => id.StartsWith("warm_look_") && id != "warm_look_copy");
         Assert.Contains(copy, lines[0]);
         Assert.Equal(0.7, ps.Document(copy).Opts["ev"]!.GetValue<double>());
+        Assert.True(File.Exists(own));
     }
 
     [Fact]
