@@ -9,9 +9,11 @@ public class ExportJobTests
 {
     const string FontPath = "/usr/share/fonts/truetype/dejavu/DejaVuSansMono.ttf";
 
-    /// <summary>Two developed frames, the second cropped and turned, each opened once so its shape is known.</summary>
-    static (AppModel, FrameRender) Developed(string dir)
+    /// <summary>Two developed frames, the second cropped and turned, each opened once so its shape is
+    /// known; the exporter the window makes for them and an output folder.</summary>
+    static (AppModel M, FrameRender Render, Exporter Ex, string Out) Developed()
     {
+        var dir = Support.TempDir();
         var shot = new OutputMetadata("test") { Camera = "Test Camera", DateOriginal = new DateTime(2023, 7, 8, 9, 10, 11) };
         var m = new AppModel();
         m.AddFiles([Support.Jpeg(dir, "a.jpg", 120, 80, exif: shot.Exif()), Support.Jpeg(dir, "b.jpg", 100, 60, seed: 1)]);
@@ -27,7 +29,7 @@ public class ExportJobTests
         var b = m.Project.Frames[1];
         m.SetCrop(b.Id, new Crop(0.1, 0.2, 0.5, 0.5, 0));
         m.OrientFrame(b.Id, OrientAction.Right);
-        return (m, render);
+        return (m, render, new Exporter(m, render, null), Path.Combine(dir, "out"));
     }
 
     static (string Text, int Written) Run(Exporter ex, IReadOnlyList<ExportItem> jobs, string dir, bool social)
@@ -47,11 +49,8 @@ public class ExportJobTests
     [Fact]
     public void ExportWritesDecodableJpegsOfThePlannedSize()
     {
-        var dir = Support.TempDir();
-        var (m, render) = Developed(dir);
+        var (m, render, ex, outDir) = Developed();
         using var _ = render;
-        var ex = new Exporter(m, render, null);
-        var outDir = Path.Combine(dir, "out");
         var jobs = m.Project.Frames.Select(f => Job(ex, f)).ToList();
         Assert.Equal((30, 50), ex.PlannedSize(m.Project.Frames[1]));
 
@@ -74,12 +73,9 @@ public class ExportJobTests
     [Fact]
     public void StopEndsTheBatchBetweenFrames()
     {
-        var dir = Support.TempDir();
-        var (m, render) = Developed(dir);
+        var (m, render, ex, outDir) = Developed();
         using var _ = render;
-        var ex = new Exporter(m, render, null);
         ex.FrameWritten += ex.Stop;
-        var outDir = Path.Combine(dir, "out");
         var (_, written) = Run(ex, m.Project.Frames.Select(f => Job(ex, f)).ToList(), outDir, social: false);
         Assert.Equal(1, written);
         Assert.False(ex.Running);
@@ -90,11 +86,8 @@ public class ExportJobTests
     [Fact]
     public void ExportedFilesCarryTheShotsCameraAndDate()
     {
-        var dir = Support.TempDir();
-        var (m, render) = Developed(dir);
+        var (m, render, ex, outDir) = Developed();
         using var _ = render;
-        var ex = new Exporter(m, render, null);
-        var outDir = Path.Combine(dir, "out");
         Run(ex, [Job(ex, m.Project.Frames[0])], outDir, social: false);
 
         var bytes = File.ReadAllBytes(Path.Combine(outDir, "a.jpg"));
