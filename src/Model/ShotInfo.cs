@@ -62,6 +62,6 @@ public sealed record ShotInfo(string? Camera, string? Lens, double? FocalMm, dou
             ZJson.Dbl(o, "fNumber"),
             ZJson.Str(o, "shutter"),
             ZJson.Long(o, "iso") is { } iso ? (int)iso : null,
-            date is { } d ? SwiftDate.From(d) : null);
+            date is { } d ? SwiftDate.From(d).ToLocalTime() : null);
     }
 }

@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using Daltarel.Core.Engine;
 using Daltarel.Core.Model;
 
 namespace Daltarel.Core.Tests;
@@ -34,6 +35,29 @@ public class ProjectFileTests
         Assert.Equal("kept", back.Raw["future"]!.GetValue<string>());
         Assert.Equal(7, (int)f.Raw["frameFuture"]!);
         Assert.Equal(p.Encoded(), back.Encoded());
+    }
+
+    [Fact]
+    public void ShotDateReadBackKeepsTheExifClockTimeOutsideUtc()
+    {
+        var tz = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var dir = Support.TempDir();
+            var taken = new DateTime(2024, 5, 1, 10, 11, 12);
+            var m = new AppModel();
+            m.AddFiles([Support.Jpeg(dir, "a.jpg", exif: new OutputMetadata("test") { DateOriginal = taken }.Exif())]);
+            var file = Path.Combine(dir, "p." + Project.Extension);
+            m.Project.Write(file);
+            Assert.Equal(taken, Project.Read(file).Frames[0].Shot!.DateOriginal);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", tz);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 
     [Fact]
