@@ -32,7 +32,7 @@ public sealed partial class AppModel {
         var prev = FormatWindowKeysChanged(old, nv) ? Crop.WindowAspect(f, old) : null;
         if (storedNew) RegisterUndo(step ?? Loc.T("undo.startPrinting"));
         else if (step != null) RegisterUndo(step);
-        else if (Knobs.Change(old, nv, Profiles) is {} k) RegisterUndo(k.Item2, "frame:" + k.Item1);
+        else if (Knobs.Change(old, nv, Profiles) is {} k) RegisterUndo(k.Item2, "frame:" + f.Id + ":" + k.Item1);
         f.Process = ProcessOps.Edited(old, nv);
         f.ExportedAt = null;   // re-export required — the mark says stale
         if (FormatWindowKeysChanged(old, nv)) Crop.ApplyFormatWindowAfterChange(f, prev);
@@ -148,7 +148,6 @@ public sealed partial class AppModel {
         if (Screen == ScreenKind.Develop && AbEnabled && AbFocus == AbSide.B) {
             var cur = RackSettings.Clone();
             ProcessOps.ApplyPreset(cur, doc, blocks, Profiles);
-            RegisterUndo(name);
             AbB = cur;
             AbChanged?.Invoke(); Changed?.Invoke();
             return;

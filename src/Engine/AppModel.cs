@@ -635,6 +635,9 @@ public sealed partial class AppModel {
         // Listeners get every removed id, including ones no longer selected afterwards.
         FramesRemoved?.Invoke(targets);
         if (Screen == ScreenKind.Develop) {
+            // The removed frame's tools end without being applied to another frame.
+            if (Crop.Mode) Crop.CancelAndExit();
+            ExitAb(AbSide.A);
             // Develop shows the new cursor frame, or falls back to the grid when none is left.
             if (Cursor is {} k) FrameOpened?.Invoke(k); else SetScreen(ScreenKind.Grid);
         }

@@ -74,6 +74,38 @@ public class DataJobTests
     }
 
     [Fact]
+    public void DevelopScreenKeepsUndoStepsAndToolsToTheirFrame()
+    {
+        var m = Develop(4);
+        double Ev(int i) => m.Project.Frames[i].Process?.Options.D("ev") ?? 0;
+        foreach (var f in m.Project.Frames) f.Process = ProcessSettings.Neutral();
+        m.Edit(s => s.Options.Set("ev", 1.0));
+        m.Step(1);
+        m.Edit(s => s.Options.Set("ev", 1.0));
+        m.Undo();   // the second frame's move only
+        Assert.Equal((1.0, 0.0), (Ev(0), Ev(1)));
+
+        m.SavePreset("Bright");
+        var step = m.History.UndoName;
+        m.EnterAb();
+        m.FocusAb(AppModel.AbSide.B);
+        m.ApplyPreset("bright");
+        Assert.Equal(step, m.History.UndoName);   // edits to B are not undo steps
+
+        m.Edit(s => s.Options.Set("ev", 2.0));
+        m.RemoveSelected();   // removes the second frame during the compare
+        Assert.Equal((false, 0.0), (m.AbEnabled, Ev(1)));
+
+        m.Crop.SourceShape = _ => (64, 48);
+        m.Crop.Enter();
+        m.Crop.Drag(CropHandle.TopLeft, m.Crop.Rect, 16, 12, false, false);
+        m.RemoveSelected();
+        Assert.False(m.Crop.Mode);
+        m.BackToGrid();
+        Assert.Null(m.Project.Frames[1].Crop);
+    }
+
+    [Fact]
     public async Task PresetsAreSavedAppliedManagedAndCarriedInAFile()
     {
         var m = Develop(2);
