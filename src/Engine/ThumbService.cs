@@ -194,6 +194,9 @@ public sealed partial class ThumbService
         else req = _render.RequestFor(f, global, fullRaster: false);
         // Counts submissions, not finished renders.
         Renders++;
+        // A submit replaces the frame's pending request without its verdict, so that request is
+        // cancelled first: its Stale verdict frees its slot.
+        _render.Renderer.Cancel($"thumb:{f.Id}");
         _render.Renderer.Submit($"thumb:{f.Id}", req, o =>
         {
             if (o is null)

@@ -127,6 +127,37 @@ public class CacheJobTests
         Assert.Null(fresh.Get(f.Id));
     }
 
+    [Fact]
+    public void AReplacedThumbnailRequestGivesItsRenderSlotBack()
+    {
+        var (m, _) = ModelWith((60, 40), (60, 40), (60, 40));
+        using var render = new FrameRender(m);
+        var gate = new ManualResetEventSlim();
+        var started = new ManualResetEventSlim();
+        render.Renderer.RenderOverride = (q, _) => { started.Set(); gate.Wait(); return new(null, q.Image, q.Width, q.Height, 0); };
+        var thumbs = new ThumbService(m, render);
+        var f = m.Project.Frames[0];
+        try
+        {
+            m.OpenFrame(f.Id);
+            render.Open(f.Id);   // the preview holds the renderer, so the thumbnail request waits in it
+            WaitFor(() => started.IsSet);
+            thumbs.Ensure(f);
+            WaitFor(() => thumbs.Renders == 1);
+            m.Edit(s => s.Options.Set("ev", 1.0));
+            render.ProcessChanged();
+            thumbs.Ensure(f);   // replaces the waiting request
+            gate.Set();
+            WaitFor(() => thumbs.Get(f.Id)?.Key == thumbs.Key(f));
+
+            gate.Reset();
+            thumbs.Ensure(m.Project.Frames[1]);
+            thumbs.Ensure(m.Project.Frames[2]);
+            WaitFor(() => thumbs.Renders == 4);   // both slots are free again
+        }
+        finally { gate.Set(); }
+    }
+
     static FrameSource Source(int n) => new(n, n, new float[n * n * 3], null, n, n, false);
 
     [Fact]
