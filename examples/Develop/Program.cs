@@ -94,7 +94,7 @@ foreach (var file in Directory.EnumerateFiles(jpegDir, "*.jpg"))
 }
 
 const string FontPath = "/usr/share/fonts/truetype/dejavu/DejaVuSansMono.ttf";
-var font = TrueTypeMono.System() ?? (File.Exists(FontPath) ? new TrueTypeMono(File.ReadAllBytes(FontPath), "DejaVu Sans Mono") : null);
+var font = TrueTypeMono.System() ?? (File.Exists(FontPath) ? new TrueTypeMono(File.ReadAllBytes(FontPath), "DejaVuSansMono") : null);
 if (font == null) Console.WriteLine("contact sheet: no monospace font found");
 else
 {

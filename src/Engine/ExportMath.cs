@@ -33,14 +33,14 @@ public static partial class ExportMath
     /// The input is clamped to 0..1, then the linear or power segment applies; +0.5 rounds, so 1.0
     /// gives 255 and 0 gives 0.
     /// </summary>
+    public static byte SrgbByte(float v) { var x = Math.Clamp(v, 0f, 1f); return (byte)(Math.Clamp(x <= 0.0031308f ? 12.92f * x : 1.055f * MathF.Pow(x, 1f / 2.4f) - 0.055f, 0f, 1f) * 255 + .5f); }
+
     public static byte[] ToSrgbBytes(ReadOnlySpan<float> lin, int w, int h)
     {
         var b = new byte[w * h * 3];
         for (int i = 0; i < b.Length; i++) b[i] = SrgbByte(lin[i]);
         return b;
     }
-
-    public static byte SrgbByte(float v) { var x = Math.Clamp(v, 0f, 1f); return (byte)(Math.Clamp(x <= 0.0031308f ? 12.92f * x : 1.055f * MathF.Pow(x, 1f / 2.4f) - 0.055f, 0f, 1f) * 255 + .5f); }
 
     /// Target sizes for the social copy: a width mode, plus a long-edge mode.
     public static readonly (int px, string by)[] SocialTargets = [(1080, "width"), (2048, "long")];

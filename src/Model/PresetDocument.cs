@@ -63,7 +63,7 @@ public sealed class PresetDocument
     /// </summary>
     public bool Partial => !PresetSchema.BlocksInFormat(Format).All(Blocks.Contains);
 
-    public void SetName(string v) { Json["name"] = v; }
+    public void SetName(string v) { Json["name"] = v; Json.Remove("name_en"); }
     public void SetId(string v) { Json["id"] = v; }
     public void SetOpts(System.Text.Json.Nodes.JsonObject o) { Json["opts"] = o; }
 

@@ -122,8 +122,17 @@ public class DataJobTests
         var second = m.Project.Frames[1].Process!;
         Assert.Equal(("own_film", 0.7), (second.Stock, second.Options.D("ev")));
 
-        Assert.True(m.RenamePreset("warm_look", " Warmer "));
-        Assert.Equal("Warmer", ps.Document("warm_look").Name);
+        var json = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(path!))!;
+        json["name_en"] = "Warm look";   // a file that carries an English name as well
+        File.WriteAllText(path!, json.ToJsonString());
+        var lang = Loc.Override;
+        Loc.Override = Loc.Lang.En;
+        try
+        {
+            Assert.True(m.RenamePreset("warm_look", " Warmer "));
+            Assert.Equal("Warmer", ps.Document("warm_look").Name);
+        }
+        finally { Loc.Override = lang; }
         Assert.False(m.RenamePreset("warm_look", "  "));
         m.DuplicatePreset("warm_look");
         Assert.Contains("warm_look_copy", ps.Entries().Select(e => e.Id));

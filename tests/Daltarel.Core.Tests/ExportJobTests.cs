@@ -100,7 +100,7 @@ public class ExportJobTests
     public void ContactSheetEmbedsEveryTileOnThePagesItCounts()
     {
         var dir = Support.TempDir();
-        var font = new TrueTypeMono(File.ReadAllBytes(FontPath), "DejaVu Sans Mono");
+        var font = new TrueTypeMono(File.ReadAllBytes(FontPath), "DejaVuSansMono");
         Assert.Equal(0.6, (double)font.Advance / font.UnitsPerEm, 2);
         var items = Enumerable.Range(0, 45).Select(i =>
         {
