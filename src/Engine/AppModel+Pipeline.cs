@@ -134,9 +134,9 @@ public sealed partial class AppModel {
     }
 
     /// Applies a preset — only its `blocks`, or the whole process when null.
-    /// On the develop screen with the compare focused on B it goes to B;
-    /// otherwise to every settings target. One undo step named after the
-    /// preset.
+    /// On the develop screen with the compare focused on B it goes to B,
+    /// with no undo step; otherwise to every settings target, as one undo
+    /// step named after the preset.
     public void ApplyPreset(string id, IReadOnlyCollection<PresetBlock>? blocks = null) {
         if (Presets is not { } ps) return; PresetDocument doc;
         // An unknown or invalid preset id does nothing and leaves no status.
