@@ -530,6 +530,8 @@ public static partial class Native
             int rc = img == null
                 ? daltarel_view_set_image(_v, null, 0, 0, &err)
                 : daltarel_view_set_image(_v, img.Data, img.Width, img.Height, &err);
+            // Held to here, so its finalizer cannot free the buffer during the call.
+            GC.KeepAlive(img);
             if (rc != 0) throw new NativeError(err.Status, Utf8(err.Message, 1024));
         }
 

@@ -838,7 +838,7 @@ public sealed partial class AppModel {
         // When nothing was found, no undo step is recorded.
         if (found.Count > 0) {
             RegisterUndo(found.Count == 1 ? Loc.T("undo.linkFile") : Loc.T("undo.linkFiles", new Dictionary<string, object> { ["n"] = found.Count }));
-            foreach (var (f, path) in found) { FileResolver.Stamp(f, path, ProjectDir); _states[f.Id] = FileState.Ok; }
+            foreach (var (f, path) in found) { FileResolver.Stamp(f, path, ProjectDir); _states[f.Id] = FileState.Ok; FileLinked?.Invoke(f.Id); FrameChanged?.Invoke(f.Id); }
         }
         Changed?.Invoke();
         return (found.Count, missing);

@@ -136,6 +136,7 @@ public sealed class Catalog
     {
         Films.Clear(); FilmSections.Clear();
         Lenses.Clear(); LensSections.Clear(); Papers.Clear(); _filmTypes.Clear();
+        _filmFid.Clear(); _paperFid.Clear(); _lensFid.Clear(); _balance.Clear();
 
         // A film whose profile fails to load takes the unknown-section rank with empty brand and
         // family, so it sorts by id ahead of loadable unknown-section films.
@@ -175,6 +176,7 @@ public sealed class Catalog
                 if ((ZJson.Dbl(gr, "amount_rms") ?? 0) != 0) continue; }
             grainless.Add(f.Id);
         }
+        spectral.ExceptWith(grainless);   // a grainless film stays in its own first group only
 
         if (grainless.Count > 0)
             FilmSections.Add(new ProfileSection(Loc.T("filmSection.noFilm"), "color",

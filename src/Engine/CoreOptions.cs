@@ -197,9 +197,10 @@ public static class CropGeometry
         if (aspect is null)
         {
             // Without a ratio, the axis the handle does not move keeps its original size, and each
-            // side is capped on its own rather than scaled together.
-            if (!handle.MovesX()) w = r0.W; else if (scale < 1) w = Math.Min(w, sx > 0 ? bw - ax : ax);
-            if (!handle.MovesY()) h = r0.H; else if (scale < 1) h = Math.Min(h, sy > 0 ? bh - ay : ay);
+            // side is capped on its own rather than scaled together (from the centre, to twice the
+            // room to the nearer edge).
+            if (!handle.MovesX()) w = r0.W; else if (scale < 1) w = Math.Min(w, fromCentre ? Math.Min(ax, bw - ax) * 2 : sx > 0 ? bw - ax : ax);
+            if (!handle.MovesY()) h = r0.H; else if (scale < 1) h = Math.Min(h, fromCentre ? Math.Min(ay, bh - ay) * 2 : sy > 0 ? bh - ay : ay);
         }
         else if (scale < 1) { w *= scale; h *= scale; }
         double x, y;

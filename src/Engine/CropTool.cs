@@ -224,6 +224,7 @@ public sealed class CropTool(AppModel m)
         // Entering clears the eyedropper, the straighten line and any drag state left from before.
         LevelArmed = false; Line = Array.Empty<(double X, double Y)>();
         AngleDragging = false; Dragging = false;
+        _angleRef = null; _angleGrow = false; AngleGestureActive = false;
         Mode = true;
         Changed?.Invoke();
     }

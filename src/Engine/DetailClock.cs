@@ -42,12 +42,16 @@ public sealed class DetailClock
         try
         {
             // Nothing is recorded for a failed fetch or when no start time is set.
-            if (!arrived || ArcStart is not { } start || _frame is not { } f) return;
+            if (!arrived || ArcStart is not { } start) return;
             var dt = ((now ?? DateTime.UtcNow) - start).TotalSeconds;
             // Times at or under 0.02 s, or at or over 120 s, are not remembered.
             if (dt is <= 0.02 or >= 120) return;
-            if (!ByFrame.TryGetValue(f, out var per)) ByFrame[f] = per = new();
-            per[_tier] = dt;
+            // Without a frame, only the tier's time for the long edge is kept.
+            if (_frame is { } f)
+            {
+                if (!ByFrame.TryGetValue(f, out var per)) ByFrame[f] = per = new();
+                per[_tier] = dt;
+            }
             if (!ByLong.TryGetValue(_tier, out var pool)) ByLong[_tier] = pool = new();
             pool[_long] = dt;
         }

@@ -85,7 +85,8 @@ public sealed class Exporter
                 {
                     if (_cancel) break;
                     var jt0 = DateTime.UtcNow;
-                    Post(() => { Progress = Loc.T("export.progressFrame", new Dictionary<string, object?> { ["n"] = count + 1, ["total"] = jobs.Count, ["name"] = job.Stem }); Task_.CurrentName = job.Stem; Task_.FrameFraction = 0.1; Changed?.Invoke(); });
+                    int at = count + 1;   // copied: the callback may run after count has moved on
+                    Post(() => { Progress = Loc.T("export.progressFrame", new Dictionary<string, object?> { ["n"] = at, ["total"] = jobs.Count, ["name"] = job.Stem }); Task_.CurrentName = job.Stem; Task_.FrameFraction = 0.1; Changed?.Invoke(); });
                     var master = Path.Combine(dir, job.Stem + ".jpg");
                     if (job.RenderOptions == null)
                     {
@@ -135,7 +136,7 @@ public sealed class Exporter
                     Finished?.Invoke(s, dir, jobs.Count == 1 ? firstMaster : null, count);
                 });
             }
-            catch (Exception e) when (e is Native.NativeError or IOException or UnauthorizedAccessException or OutOfMemoryException or ArgumentException)
+            catch (Exception e)
             {
                 GpuWatch.Poll();
                 // A lost GPU reports how many frames were written before the failure.

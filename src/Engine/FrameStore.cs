@@ -23,8 +23,9 @@ public sealed class FrameStore
     private readonly Dictionary<Guid, long> _used = [];
     private readonly Dictionary<Guid, SourceShape> _shapes = [];
     // A thumbnail and the previewed image may ask for the same proxy at once, and both get
-    // the one finished proxy (queued, never two decodes).
-    private readonly Dictionary<Guid, List<Action<FrameSource?, Exception?>>> _pending = [];
+    // the one finished proxy (queued, never two decodes). Keyed by frame and wb mode, so a
+    // request under another mode never gets a proxy of the old one.
+    private readonly Dictionary<(Guid, string), List<Action<FrameSource?, Exception?>>> _pending = [];
     private HashSet<Guid> _pinned = [];
 
     // Detail cache: the renders of the two most recently used frames, plus one large render.
@@ -33,6 +34,8 @@ public sealed class FrameStore
     private readonly Dictionary<Guid, LinearImage> _fine = [];
     private readonly List<Guid> _fineOrder = [];
     private (Guid, LinearImage)? _big;
+    // Bumped by DropDetail: a decode that began before a drop keeps its render out of the cache.
+    private int _detailDrops;
     private readonly SemaphoreSlim _loadSlots = new(2);
 
     public FrameStore(SynchronizationContext? ui = null)
@@ -170,8 +173,8 @@ public sealed class FrameStore
         {
             // If a decode is already running, this callback waits for its result, so Loads counts
             // decodes started, not requests.
-            if (_pending.TryGetValue(f.Id, out var queue)) { queue.Add(done); return; }
-            _pending[f.Id] = [done];
+            if (_pending.TryGetValue((f.Id, wbMode), out var queue)) { queue.Add(done); return; }
+            _pending[(f.Id, wbMode)] = [done];
             Loads++;
         }
         Task.Run(async () =>
@@ -190,7 +193,7 @@ public sealed class FrameStore
             List<Action<FrameSource?, Exception?>> calls;
             // This runs after Put, so later requests hit the stored source. Every queued callback
             // gets the same source or the same exception.
-            lock (_lock) calls = _pending.Remove(f.Id, out var q) ? q : [];
+            lock (_lock) calls = _pending.Remove((f.Id, wbMode), out var q) ? q : [];
             Post(() => { foreach (var c in calls) c(s, err); });
         });
     }
@@ -205,13 +208,15 @@ public sealed class FrameStore
     {
         var longSide = DecodeLong(requested, capLongPx);
         var atFull = longSide > 4096;
+        int drops;
         lock (_lock)
         {
+            drops = _detailDrops;
             // Renders over 4096 on the long side use the single _big slot, and smaller ones use
             // the two-entry _fine list. A smaller render still serves once it has the source's
-            // full long side.
+            // full long side, when that is known.
             if (!atFull && _fine.TryGetValue(f.Id, out var hit)
-                && (hit.Long >= longSide || hit.Long >= FullLong(f.Id)))
+                && (hit.Long >= longSide || FullLong(f.Id) is > 0 and var full && hit.Long >= full))
             {
                 _fineOrder.Remove(f.Id); _fineOrder.Add(f.Id); // refresh LRU recency
                 // A hit calls done synchronously, on the caller's thread and inside _lock.
@@ -246,7 +251,9 @@ public sealed class FrameStore
             if (img is not null)
                 lock (_lock)
                 {
-                    if (img.Long > 4096) _big = (f.Id, img);
+                    // Dropped while decoding (a new white balance): handed on, not cached.
+                    if (drops != _detailDrops) { }
+                    else if (img.Long > 4096) _big = (f.Id, img);
                     else
                     {
                         _fine[f.Id] = img;
@@ -274,7 +281,7 @@ public sealed class FrameStore
     /// <summary>Drops cached detail without touching sources.</summary>
     public void DropDetail()
     {
-        lock (_lock) { _fine.Clear(); _fineOrder.Clear(); _big = null; }
+        lock (_lock) { _fine.Clear(); _fineOrder.Clear(); _big = null; _detailDrops++; }
     }
 
     /// <summary>Drops only the large detail render, unless it belongs to <paramref name="keeping"/>.</summary>

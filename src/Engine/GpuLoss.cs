@@ -93,10 +93,12 @@ public static class GpuLoss
             while (File.Exists(path)) path = Path.Combine(dir, $"{stamp}-{++n}.txt");
             File.WriteAllText(path, details + "\n");
             // This runs after the write, so the new report is counted among the kept. The order
-            // depends on the fixed-width stamp format.
+            // depends on the fixed-width stamp format. An old report that cannot go stays, and the
+            // new one's path is still returned.
             foreach (var old in Directory.GetFiles(dir, "gpu-*.txt")
                 .OrderByDescending(p => Path.GetFileNameWithoutExtension(p), StringComparer.Ordinal)
-                .Skip(KeepReports)) File.Delete(old);
+                .Skip(KeepReports))
+                try { File.Delete(old); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
             return path;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }

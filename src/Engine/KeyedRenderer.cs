@@ -118,8 +118,8 @@ public sealed class KeyedRenderer : IDisposable {
             _wake.WaitOne();
             while (true) {
                 // Checked before each item, so Dispose takes effect after at most the render in
-                // progress.
-                if (Volatile.Read(ref _stop)) return;
+                // progress. The worker frees the cancel flag on its way out, once no render reads it.
+                if (Volatile.Read(ref _stop)) { lock (_lock) unsafe { NativeMemory.Free(_cancel); } return; }
                 var item = Next();
                 if (item is null) break;
                 var (key, r, done) = item.Value;
@@ -165,9 +165,17 @@ public sealed class KeyedRenderer : IDisposable {
     }
 
     public void Dispose() {
-        Volatile.Write(ref _stop, true);
-        // A native render that polls this flag can stop early. The flag is never reset.
-        unsafe { *_cancel = 1; }
+        lock (_lock) {
+            // A second Dispose does nothing: the flag may be freed already.
+            if (_stop) return;
+            Volatile.Write(ref _stop, true);
+            // A native render that polls this flag can stop early. The flag is never reset.
+            unsafe { *_cancel = 1; }
+            // Queued requests get their Stale verdict, so every key still completes once.
+            var queued = _order.Select(k => _pending[k].done).ToList();
+            _pending.Clear(); _order.Clear();
+            foreach (var done in queued) Post(() => done(new Outcome.Stale()));
+        }
         _wake.Set();
     }
 }

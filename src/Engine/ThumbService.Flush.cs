@@ -30,7 +30,7 @@ public partial class ThumbService
 
     public void Flush(bool wait = true)
     {
-        System.Threading.Tasks.Task prev;
+        System.Threading.Tasks.Task prev, mine;
         List<KeyValuePair<string, (Guid Id, bool Orig, Func<Tiles.Bgra> Tile)>> batch;
         _quiet?.Cancel();
         // Stale keys to remove once the replacements are written.
@@ -60,20 +60,21 @@ public partial class ThumbService
                 _onDisk[(id, orig)] = key;
             }
             prev = _writing;
-        }
-        _writing = System.Threading.Tasks.Task.Run(async () =>
-        {
-            // Batches are written in order. Removals follow the stores, so a replacement exists
-            // before the old key goes.
-            await prev.ConfigureAwait(false);
-            foreach (var (key, (_, _, makeTile)) in batch)
+            // Chained under the lock, so two flushes at once still write their batches in turn.
+            _writing = mine = System.Threading.Tasks.Task.Run(async () =>
             {
-                var tile = makeTile();
-                ThumbCache.Store(key, tile.Px, tile.Width, tile.Height);
-            }
-            foreach (var key in doomed) ThumbCache.Remove(key);
-        });
+                // Batches are written in order. Removals follow the stores, so a replacement exists
+                // before the old key goes. A batch that failed does not stop the ones after it.
+                await prev.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
+                foreach (var (key, (_, _, makeTile)) in batch)
+                {
+                    var tile = makeTile();
+                    ThumbCache.Store(key, tile.Px, tile.Width, tile.Height);
+                }
+                foreach (var key in doomed) ThumbCache.Remove(key);
+            });
+        }
         // Blocks the caller until this batch and all earlier ones are written.
-        if (wait) _writing.Wait();
+        if (wait) mine.Wait();
     }
 }

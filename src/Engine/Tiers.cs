@@ -31,8 +31,8 @@ public static class Tiers
         if (cap is { } c && snapped > c)
             snapped = Math.Max(Math.Min(c / 256 * 256, full), Math.Min(ProxyLong, full));
         // For example, with a 4000 px source a snapped 3072 is at least 3000, so the whole 4000 is
-        // used.
-        return snapped >= WorkingMergeShare * full ? full : snapped;
+        // used, unless a cap below the source holds it under.
+        return snapped >= WorkingMergeShare * full && (cap ?? full) >= full ? full : snapped;
     }
 
     /// <summary>

@@ -100,6 +100,16 @@ public class CacheJobTests
         Assert.Equal(first.Proxy, second!.Proxy);
         Assert.Equal(1, store.Loads);
         Assert.Equal((100, 70), (store.Shape(f.Id)!.FullWidth, store.Shape(f.Id)!.FullHeight));
+
+        // A drop while a detail decode runs (a new white balance) keeps that render out of the cache.
+        var big = Support.Jpeg(Support.TempDir(), "big.jpg", 3000, 2000);
+        LinearImage? detail = null;
+        store.LoadDetail(f, big, 1024, 0, "film", img => detail = img);
+        store.DropDetail();
+        WaitFor(() => detail != null);
+        var hit = false;
+        store.LoadDetail(f, big, 1024, 0, "film", _ => hit = true);
+        Assert.False(hit);
     }
 
     [Fact]
@@ -125,6 +135,17 @@ public class CacheJobTests
         Assert.Equal((300, 200), (fresh.Get(f.Id)!.Width, fresh.Get(f.Id)!.Height));
         fresh.Forget(f.Id);
         Assert.Null(fresh.Get(f.Id));
+
+        // A batch that fails to write (the cache folder is a file here) does not stop the next one.
+        var (old, blocked) = (Environment.GetEnvironmentVariable("DALTAREL_PROXY_DIR"), Path.Combine(Support.TempDir(), "file"));
+        File.WriteAllText(blocked, "");
+        void Turned() { m.OrientFrame(f.Id, OrientAction.Right); fresh.Ensure(f); WaitFor(() => fresh.Get(f.Id)?.Key == fresh.Key(f)); }
+        Environment.SetEnvironmentVariable("DALTAREL_PROXY_DIR", blocked);
+        try { Turned(); Assert.ThrowsAny<Exception>(() => fresh.Flush()); }
+        finally { Environment.SetEnvironmentVariable("DALTAREL_PROXY_DIR", old); }
+        Turned();
+        fresh.Flush();
+        Assert.True(File.Exists(ThumbCache.FilePath(fresh.Key(f))));
     }
 
     [Fact]

@@ -81,6 +81,11 @@ public class ExportJobTests
         Assert.False(ex.Running);
         Assert.True(File.Exists(Path.Combine(outDir, "a.jpg")));
         Assert.False(File.Exists(Path.Combine(outDir, "b.jpg")));
+
+        ex.FrameWritten -= ex.Stop;   // any failure ends the batch and reports it
+        ex.FrameWritten += () => throw new InvalidOperationException("window gone");
+        Assert.Equal(-1, Run(ex, [Job(ex, m.Project.Frames[0])], outDir, social: false).Written);
+        Assert.False(ex.Running);
     }
 
     [Fact]

@@ -60,6 +60,10 @@ public class NativeJobTests
         Assert.True(Native.CropFits(new Native.Box(c.X, c.Y, c.W, c.H), c.Angle, 400, 300, 0.5));
         m.Undo();
         Assert.Null(m.Project.Frames[0].Crop);
+
+        m.Crop.Enter();   // from the centre, a side pulled past the edge stops at both edges
+        m.Crop.Drag(CropHandle.Right, new Rect(100, 75, 200, 150), 150, 0, fromCentre: true, keepAspect: false);
+        Assert.Equal(new Rect(0, 75, 400, 150), m.Crop.Rect);
     }
 
     [Fact]
