@@ -166,7 +166,7 @@ public sealed class PdfWriter
 
         using var o = new MemoryStream();
         void W(string s) => o.Write(Encoding.ASCII.GetBytes(s));
-        W("%PDF-1.5\n%âãÏÓ\n");
+        o.Write(Encoding.Latin1.GetBytes("%PDF-1.5\n%âãÏÓ\n"));   // the high bytes mark the file as binary
         var offs = new long[_objs.Count];
         for (int i = 0; i < _objs.Count; i++)
         {

@@ -158,7 +158,7 @@ public sealed class PresetDocument
         if (fmt < 2)
             if (a.Json["blocks"] is System.Text.Json.Nodes.JsonArray oa)
             {
-                var list = oa.Select(n => n?.GetValue<string>()).ToList();
+                var list = oa.Select(n => n is System.Text.Json.Nodes.JsonValue v && v.TryGetValue<string>(out var s) ? s : null).ToList();
                 if (list.Contains("print") && !list.Contains("finish")) oa.Add("finish");
             }
 

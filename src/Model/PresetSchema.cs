@@ -174,7 +174,7 @@ public static class PresetSchema
         s = s.Trim('.', '_');
         while (s.Contains("..", StringComparison.Ordinal)) s = s.Replace("..", ".");
         // Cuts at 80 characters after all other cleanup.
-        if (s.Length > 80) s = s[..80];       // filename length budget
+        if (s.Length > 80) s = s[..80].TrimEnd('.', '_');       // filename length budget; the cut leaves no trailing dot or underscore
         // A name made only of spaces, dots or forbidden characters ends up empty, so it falls back
         // to "preset".
         return s.Length > 0 ? s : "preset";

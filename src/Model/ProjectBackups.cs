@@ -153,7 +153,7 @@ public static class ProjectBackups
         foreach (var i in items.Where(i => !keep.Contains(i.Path)))
         {
             // A file that cannot be deleted stays and is not counted.
-            try { File.Delete(i.Path); deleted++; } catch (IOException) { }
+            try { File.Delete(i.Path); deleted++; } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         }
         return deleted;
     }
@@ -181,7 +181,7 @@ public static class ProjectBackups
         foreach (var d in Directory.EnumerateDirectories(Root))
         {
             foreach (var i in List(d, false).Where(i => i.Date < edge))
-                try { File.Delete(i.Path); deleted++; } catch (IOException) { }
+                try { File.Delete(i.Path); deleted++; } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
             // The folder is listed again after deleting. The recursive delete also removes any
             // files whose names are not stamps.
             if (List(d, false).Count == 0) try { Directory.Delete(d, recursive: true); } catch (IOException) { }

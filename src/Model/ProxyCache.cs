@@ -209,7 +209,8 @@ public static class ProxyCache
             ProxyIndex.Put(new(name, ProxyTier, d.LongLength, now, now,
                 CurrentProject is { } p ? [p] : []));
         }
-        catch (IOException) { }
+        // A side file left by a failed write or move goes too.
+        catch (IOException) { try { File.Delete(FilePath(key) + ".tmp"); } catch (IOException) { } }
     }
 
     /// <summary>Every proxy-class file on disk — .zproxy plus .jpg thumbs — by file

@@ -73,7 +73,7 @@ public static class ProxyTrim
         // temperatures on different runs; the First is an arbitrary pick, but it is a pick.
         var temp = i.Entries.GroupBy(e => e.Key).ToDictionary(g => g.Key, g => TemperatureOf(g.First(), i));
         // Dead first: a proxy nobody will decode is the whole point of the pass.
-        var dead = i.Entries.Where(e => temp[e.Key] == Temperature.Dead).OrderBy(e => e.LastUsed);
+        var dead = i.Entries.Where(e => temp[e.Key] == Temperature.Dead).DistinctBy(e => e.Key).OrderBy(e => e.LastUsed);
         foreach (var e in dead)
         { victims.Add(e.Key); keep.Remove(e.Key); }
         // Only what survives the dead pass counts toward the budget.
@@ -85,8 +85,9 @@ public static class ProxyTrim
         // hysteresis, the floor is the binding need, and a sweep stopped at the cap would
         // never reach it.
         if (i.FreeBytes < DiskFloor) target = Math.Min(target, bytes - (DiskFloor - i.FreeBytes));
-        // When under target, only the dead are returned.
-        if (bytes <= target) return victims;
+        // When under target, or under the cap with the floor met (the cap has not fired), only
+        // the dead are returned.
+        if (bytes <= target || (i.FreeBytes >= DiskFloor && bytes <= (i.CapBytes ?? long.MaxValue))) return victims;
         while (bytes > target)
         {
             List<ProxyIndex.Entry> pool = [];
@@ -104,8 +105,8 @@ public static class ProxyTrim
                 // The victim project is the least recently opened registered project among the
                 // class's references.
                 var owner = group_.SelectMany(e => e.Projects).Distinct().Select(id => i.Projects.GetValueOrDefault(id))
-                    .OfType<ProjectRegistry.Entry>().MinBy(p => p.LastOpened);
-                // No owner at all — every reference is dead — moves on to the next class.
+                    .OfType<ProjectRegistry.Entry>().Where(p => !Gone(p, i)).MinBy(p => p.LastOpened);
+                // No live owner at all — every reference is dead or gone — moves on to the next class.
                 if (owner is null) continue;
                 // Only proxies whose one live owner is that project are taken, so a proxy shared
                 // with another project survives this round. An empty pool falls through to the

@@ -30,7 +30,9 @@ public sealed class RenderOptions
         if (ZJson.Dbl(O, key) is { } v) return v;
         // A default is used only if its JSON type matches the requested type; otherwise the result
         // falls through to 0.
-        if (DefaultByKey.TryGetValue(key, out JsonNode? d) && d is JsonValue jv && jv.TryGetValue<double>(out double dv)) return dv;
+        // The default's JSON text is read, so an integer default such as the seed reads too.
+        if (DefaultByKey.TryGetValue(key, out JsonNode? d) && d is JsonValue jv
+            && double.TryParse(jv.ToJsonString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double dv)) return dv;
         return 0;
     }
     /// <summary>

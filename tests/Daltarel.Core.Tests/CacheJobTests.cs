@@ -203,7 +203,8 @@ public class CacheJobTests
             Assert.NotNull(ProxyCache.Read("recent"));   // a use: "old" is now the coldest
 
             long one = ProxyCache.Usage().Bytes / 3;
-            var (count, bytes) = ProxyCache.Trim(capBytes: 3 * one, free: long.MaxValue);
+            Assert.Equal((0, 0L), ProxyCache.Trim(capBytes: 3 * one, free: long.MaxValue));   // at the cap, not past it
+            var (count, bytes) = ProxyCache.Trim(capBytes: 3 * one - 1, free: long.MaxValue);
             Assert.Equal((1, one), (count, bytes));
             Assert.Null(ProxyCache.Read("old"));
             Assert.DoesNotContain(ProxyCache.Name("old"), ProxyIndex.All().Keys);
@@ -220,6 +221,17 @@ public class CacheJobTests
             ProxyCache.CurrentProject = null;
             Assert.Equal((1, one), ProxyCache.ClearAll());
             Assert.Empty(ProxyIndex.All());
+
+            // Past the cap, the cold proxy goes before the warm one, though it also names a gone project.
+            var reg = new Dictionary<string, ProjectRegistry.Entry>
+            {
+                ["cold"] = new("cold", "cold.daltarel", Now - 40 * 86400, true),
+                ["gone"] = new("gone", "gone.daltarel", Now - 60 * 86400, true),
+                ["warm"] = new("warm", "warm.daltarel", Now, true),
+            };
+            ProxyIndex.Entry E(string key, params string[] owners) => new(key, 2048, 10, 0, 0, [.. owners]);
+            Assert.Equal(["c"], ProxyTrim.Plan(new([E("c", "cold", "gone"), E("w", "warm")], reg, null, new HashSet<string>(),
+                CapBytes: 15, Now: Now, Exists: p => p != "gone.daltarel")));
         }
         finally
         {

@@ -157,6 +157,10 @@ public class DataJobTests
         Assert.Contains(copy, lines[0]);
         Assert.Equal(0.7, ps.Document(copy).Opts["ev"]!.GetValue<double>());
         Assert.True(File.Exists(own));
+
+        var old = Path.Combine(outDir, "old.json");   // an old format whose block list holds a number
+        File.WriteAllText(old, """{"format":1,"name":"Old look","stock":"digital_negative","blocks":[3,"print"]}""");
+        Assert.Equal(1, (await m.ImportPresets([old], _ => Task.FromResult<PresetConflict?>(null))).Added);
     }
 
     [Fact]

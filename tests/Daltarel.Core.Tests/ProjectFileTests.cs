@@ -74,6 +74,7 @@ public class ProjectFileTests
         Assert.Equal(260, p.ThumbSize);
         Assert.Equal(SortMode.Shot, p.SortMode);
         Assert.Equal(1, f.Process!.Options.D("push"));
+        Assert.Equal(20260821, f.Process.Options.D("seed"));   // an integer default
         Assert.Equal("asshot", f.Process.Options.S("wb_mode"));
         Assert.Equal(uint.MaxValue, f.Seed);
         Assert.Equal(new Fingerprint(10, 1.5, ulong.MaxValue), f.Fingerprint);
