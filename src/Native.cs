@@ -196,7 +196,7 @@ public static partial class Native
         }
     }
 
-    /// <summary>The derivation interface, per C.** New tooling: no old
+    /// <summary>The derivation interface: no old
     /// caller to protect, so the ABI shape is used directly.</summary>
     public static double CropMaxScale(Box? b, double angle, int w, int h)
     {
@@ -363,8 +363,8 @@ public static partial class Native
         return new(o);
     }
 
-    /// <summary>Caps for the canvas the EFFECTS stage is handed (exception
-    /// 5): early on, so strength and dimensions can be reduced while the
+    /// <summary>Caps for the canvas the EFFECTS stage is handed: early on,
+    /// so strength and dimensions can be reduced while the
     /// canvas is small. masterMax/grainMax, 0 = unbounded.</summary>
     public static unsafe (int Master, int Grain) FrameCaps(int srcW, int srcH,
         string optionsJson, string stock)
@@ -406,9 +406,9 @@ public static partial class Native
         finally { r.Dispose(); }
     }
 
-    /// <summary>The preset's known keys from the engine=s own earliest-rejection loop,
+    /// <summary>The preset's known keys from the engine's own earliest-rejection loop,
     /// so Profiles cannot keep a second list that drifts (the duplication
-    /// the engine=s daltarel_option_keys comment names).</summary>
+    /// the engine's daltarel_option_keys comment names).</summary>
     public static unsafe IReadOnlySet<string> OptionKeys()
     {
         // This uses the same size query as RackFacts: a null buffer with size 0 returns the byte
@@ -448,22 +448,22 @@ public static partial class Native
     /// Dispose or finalisation.</summary>
     public sealed class NativeImage : IDisposable
     {
-        private BufferRaw _b;
+        private BufferRaw _buffer;
 
-        internal NativeImage(BufferRaw b) => _b = b;
+        internal NativeImage(BufferRaw b) => _buffer = b;
 
-        public int Width => _b.Width;
-        public int Height => _b.Height;
-        public int Long => Math.Max(_b.Width, _b.Height);
-        public unsafe float* Data => _b.Data;
-        public long Length => (long)_b.Width * _b.Height * _b.Channels;
+        public int Width => _buffer.Width;
+        public int Height => _buffer.Height;
+        public int Long => Math.Max(_buffer.Width, _buffer.Height);
+        public unsafe float* Data => _buffer.Data;
+        public long Length => (long)_buffer.Width * _buffer.Height * _buffer.Channels;
 
         public unsafe float[] ToArray()
         {
             var a = new float[Length];
             // The span length is an int, so Length is cast here. The element count must stay
             // within int range.
-            new ReadOnlySpan<float>(_b.Data, (int)Length).CopyTo(a);
+            new ReadOnlySpan<float>(_buffer.Data, (int)Length).CopyTo(a);
             return a;
         }
 
@@ -471,14 +471,14 @@ public static partial class Native
         {
             // A null Data marks a buffer already freed, so a second Dispose, or the finalizer
             // after an explicit Dispose, does nothing.
-            if (_b.Data == null) return;
+            if (_buffer.Data == null) return;
             // daltarel_free takes a pointer. A local copy gives a stack address without pinning this
             // object.
-            var b = _b;
+            var b = _buffer;
             daltarel_free(&b);
             // Reset after freeing, so Data reads null and Width, Height and Length read 0 from
             // then on.
-            _b = default;
+            _buffer = default;
             GC.SuppressFinalize(this);
         }
 
@@ -499,7 +499,7 @@ public static partial class Native
     /// never uses.</summary>
     public sealed class Screen : IDisposable
     {
-        private IntPtr _v;
+        private IntPtr _view;
         public IntPtr SwapChain { get; }
         public int Width { get; private set; }
         public int Height { get; private set; }
@@ -510,13 +510,13 @@ public static partial class Native
             ErrorRaw err;
             if (daltarel_view_create(withSwapchain ? 1 : 0, &o, &s, &err) != 0)
                 throw new NativeError(err.Status, Utf8(err.Message, 1024));
-            _v = o; SwapChain = s;
+            _view = o; SwapChain = s;
         }
 
         public unsafe void Resize(int w, int h, float invScaleX = 1, float invScaleY = 1)
         {
             ErrorRaw err;
-            if (daltarel_view_resize(_v, w, h, invScaleX, invScaleY, &err) != 0)
+            if (daltarel_view_resize(_view, w, h, invScaleX, invScaleY, &err) != 0)
                 throw new NativeError(err.Status, Utf8(err.Message, 1024));
             // Stored only after the engine accepts the size, and clamped to at least 1. After
             // Resize(0, 0), Readback allocates 1 × 1 × 4 = 4 bytes.
@@ -528,8 +528,8 @@ public static partial class Native
             ErrorRaw err;
             // A null image is sent as a null pointer with a 0 × 0 size.
             int rc = img == null
-                ? daltarel_view_set_image(_v, null, 0, 0, &err)
-                : daltarel_view_set_image(_v, img.Data, img.Width, img.Height, &err);
+                ? daltarel_view_set_image(_view, null, 0, 0, &err)
+                : daltarel_view_set_image(_view, img.Data, img.Width, img.Height, &err);
             // Held to here, so its finalizer cannot free the buffer during the call.
             GC.KeepAlive(img);
             if (rc != 0) throw new NativeError(err.Status, Utf8(err.Message, 1024));
@@ -543,7 +543,7 @@ public static partial class Native
             fixed (float* p = rgb)
             {
                 ErrorRaw err;
-                if (daltarel_view_set_image(_v, p, w, h, &err) != 0)
+                if (daltarel_view_set_image(_view, p, w, h, &err) != 0)
                     throw new NativeError(err.Status, Utf8(err.Message, 1024));
             }
         }
@@ -552,7 +552,7 @@ public static partial class Native
             float angle = 0.0f)
         {
             ErrorRaw err;
-            if (daltarel_view_draw(_v, scale, offX, offY, angle, bgRgb, &err) != 0)
+            if (daltarel_view_draw(_view, scale, offX, offY, angle, bgRgb, &err) != 0)
                 throw new NativeError(err.Status, Utf8(err.Message, 1024));
         }
 
@@ -565,7 +565,7 @@ public static partial class Native
             fixed (byte* p = buf)
             {
                 ErrorRaw err;
-                if (daltarel_view_readback(_v, p, buf.Length, &err) != 0)
+                if (daltarel_view_readback(_view, p, buf.Length, &err) != 0)
                     throw new NativeError(err.Status, Utf8(err.Message, 1024));
             }
             return buf;
@@ -574,9 +574,9 @@ public static partial class Native
         public void Dispose()
         {
             // A zero handle means the view is already destroyed, so a second Dispose is a no-op.
-            if (_v == 0) return;
-            daltarel_view_destroy(_v);
-            _v = 0;
+            if (_view == 0) return;
+            daltarel_view_destroy(_view);
+            _view = 0;
         }
     }
 
@@ -708,7 +708,7 @@ public static partial class Native
         LostKind Kind, uint Hr, ulong Need, ulong Free, string Report);
 
     // ==================================================================
-    // The recovery gate (Lane 2). Reads the engine=s snapshot: one lock,
+    // The recovery gate. Reads the engine's snapshot: one lock,
     // no GPU calls -- the engine can be wedged and the UI must still read
     // it.
     // ==================================================================

@@ -11,9 +11,8 @@ public static class GateWords
     /// <summary>
     /// Builds the named arguments for Loc.T. A repeated name makes ToDictionary throw.
     /// </summary>
-    private static System.Collections.Generic.Dictionary<string, object> A(
-        params System.ValueTuple<string, object>[] kv) =>
-        kv.ToDictionary(x => x.Item1, x => x.Item2);
+    private static Dictionary<string, object> A(params (string Name, object Value)[] kv) =>
+        kv.ToDictionary(x => x.Name, x => x.Value);
 
     public static string Price => Loc.T("gate.price");
 
