@@ -5,8 +5,8 @@ public static class ContactSheet
 {
     public const int DefaultCols = 6;
     public const double PageW = 595, PageH = 842, Pad = 30, HeaderH = 34, Gap = 7, LabelH = 9;
-    const uint Bg = 0x151311, Cell = 0x100F0D, AccentSoft = 0xB4813C, Dim = 0x6E665C, Gold = 0xE8A33D,
-               Red = 0xCF4A3D, Ok = 0x5E9E63, RejectLabel = 0x6E5933;
+    const uint Bg = Theme.Bg, Cell = Theme.GridCell, AccentSoft = 0xB4813C, Dim = 0x6E665C, Gold = 0xE8A33D,
+               Red = 0xCF4A3D, Ok = Theme.Ok, RejectLabel = 0x6E5933;
 
     /// Размер ячейки, шаг ряда и число рядов на странице.
     public static (double Cell, double Pitch, int Rows) Layout(int cols)

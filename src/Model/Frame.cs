@@ -71,7 +71,7 @@ public sealed class Frame
     /// </summary>
     public static Frame From(JsonObject o)
     {
-        var f = new Frame(o)
+        return new Frame(o)
         {
             Id = Guid.TryParse(ZJson.Str(o, "id"), out var id) ? id : Guid.NewGuid(),
             Url = ZJson.Str(o, "url") ?? throw new FormatException("frame without url"),
@@ -87,7 +87,6 @@ public sealed class Frame
             Fingerprint = Model.Fingerprint.From(o["fingerprint"] as JsonObject),
             Shot = ShotInfo.From(o["shot"] as JsonObject),
         };
-        return f;
     }
 
     public JsonObject ToJson()

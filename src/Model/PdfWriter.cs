@@ -12,7 +12,7 @@ public sealed class PdfWriter
     TrueTypeMono _font;
     public PdfWriter(double width, double height, TrueTypeMono font)
     {
-        _pageW = width; _pageH = height; _font = font; _objs = []; _pages = []; _c = new StringBuilder(); _images = []; _fontObj = -1;
+        _pageW = width; _pageH = height; _font = font; _objs = []; _pages = []; _pageContent = new StringBuilder(); _images = []; _fontObj = -1;
     }
 
     /// Числа с тремя знаками после запятой, в инвариантной культуре.
@@ -20,7 +20,7 @@ public sealed class PdfWriter
 
     readonly List<byte[]> _objs;
     readonly List<int> _pages;
-    readonly StringBuilder _c;
+    readonly StringBuilder _pageContent;
     readonly List<(string Name, int Obj)> _images;
     int _fontObj;
 
@@ -57,33 +57,33 @@ public sealed class PdfWriter
     /// Image objects already written stay in the file. Only the per-page resource names are reset,
     /// so Im0 restarts on each page.
     /// </summary>
-    public void BeginPage() { _c.Clear(); _images.Clear(); }
+    public void BeginPage() { _pageContent.Clear(); _images.Clear(); }
 
     /// Вектор: цвет — упакованный rgb, координаты сверху-вниз, в точках PDF.
-    public void Fill(uint rgb, double x, double y, double w, double h) => _c.Append($"{Rgb(rgb)} rg {N(x)} {N(_pageH - y - h)} {N(w)} {N(h)} re f\n");
+    public void Fill(uint rgb, double x, double y, double w, double h) => _pageContent.Append($"{Rgb(rgb)} rg {N(x)} {N(_pageH - y - h)} {N(w)} {N(h)} re f\n");
     public void Stroke(uint rgb, double lw, params (double x, double y)[] pts)
     {
-        _c.Append($"{Rgb(rgb)} RG {N(lw)} w ");
+        _pageContent.Append($"{Rgb(rgb)} RG {N(lw)} w ");
         // PDF puts the origin at bottom-left, so every y from callers is flipped against the page
         // height.
-        for (int i = 0; i < pts.Length; i++) _c.Append($"{N(pts[i].x)} {N(_pageH - pts[i].y)} {(i == 0 ? "m" : "l")} ");
-        _c.Append("S\n");
+        for (int i = 0; i < pts.Length; i++) _pageContent.Append($"{N(pts[i].x)} {N(_pageH - pts[i].y)} {(i == 0 ? "m" : "l")} ");
+        _pageContent.Append("S\n");
     }
 
     /// <summary>
     /// For rectangles the height is subtracted as well: y 30, h 34 on an 842 page gives 778.
     /// </summary>
     public void StrokeRect(uint rgb, double lw, double x, double y, double w, double h)
-        => _c.Append($"{Rgb(rgb)} RG {N(lw)} w {N(x)} {N(_pageH - y - h)} {N(w)} {N(h)} re S\n");
+        => _pageContent.Append($"{Rgb(rgb)} RG {N(lw)} w {N(x)} {N(_pageH - y - h)} {N(w)} {N(h)} re S\n");
     public void Circle(uint rgb, double cx, double cy, double r)
     {
         // круг из четырех кубических дуг; контрольная точка смещена на 0.5523r.
         double y = _pageH - cy;
-        _c.Append($"{Rgb(rgb)} rg {N(cx + r)} {N(y)} m ");
-        _c.Append($"{N(cx + r)} {N(y + r * 0.5523)} {N(cx + r * 0.5523)} {N(y + r)} {N(cx)} {N(y + r)} c ");
-        _c.Append($"{N(cx - r * 0.5523)} {N(y + r)} {N(cx - r)} {N(y + r * 0.5523)} {N(cx - r)} {N(y)} c ");
-        _c.Append($"{N(cx - r)} {N(y - r * 0.5523)} {N(cx - r * 0.5523)} {N(y - r)} {N(cx)} {N(y - r)} c ");
-        _c.Append($"{N(cx + r * 0.5523)} {N(y - r)} {N(cx + r)} {N(y - r * 0.5523)} {N(cx + r)} {N(y)} c f\n");
+        _pageContent.Append($"{Rgb(rgb)} rg {N(cx + r)} {N(y)} m ");
+        _pageContent.Append($"{N(cx + r)} {N(y + r * 0.5523)} {N(cx + r * 0.5523)} {N(y + r)} {N(cx)} {N(y + r)} c ");
+        _pageContent.Append($"{N(cx - r * 0.5523)} {N(y + r)} {N(cx - r)} {N(y + r * 0.5523)} {N(cx - r)} {N(y)} c ");
+        _pageContent.Append($"{N(cx - r)} {N(y - r * 0.5523)} {N(cx - r * 0.5523)} {N(y - r)} {N(cx)} {N(y - r)} c ");
+        _pageContent.Append($"{N(cx + r * 0.5523)} {N(y - r)} {N(cx + r)} {N(y - r * 0.5523)} {N(cx + r)} {N(y)} c f\n");
     }
 
     /// <summary>
@@ -104,7 +104,7 @@ public sealed class PdfWriter
         // one character.
         foreach (var r in s.EnumerateRunes()) hex.Append(_font.Glyph(r.Value).ToString("X4", CultureInfo.InvariantCulture));
         // Tc задаёт межбуквенный интервал, Tj выводит глифы.
-        _c.Append($"BT {Rgb(rgb)} rg /F1 {N(size)} Tf {N(kern)} Tc {N(lx)} {N(ty)} Td <{hex}> Tj ET\n");
+        _pageContent.Append($"BT {Rgb(rgb)} rg /F1 {N(size)} Tf {N(kern)} Tc {N(lx)} {N(ty)} Td <{hex}> Tj ET\n");
     }
 
     /// JPEG-XObject уезжает в файл как есть, без перекодирования.
@@ -119,7 +119,7 @@ public sealed class PdfWriter
         var ga = alpha < 0.999 ? "/GSa gs " : "";
         // q/Q confine the cm matrix, which stretches the unit-square image to w×h at the flipped
         // position.
-        _c.Append($"q {ga}{N(w)} 0 0 {N(h)} {N(x)} {N(_pageH - y - h)} cm /{name} Do Q\n");
+        _pageContent.Append($"q {ga}{N(w)} 0 0 {N(h)} {N(x)} {N(_pageH - y - h)} cm /{name} Do Q\n");
     }
 
     public void EndPage()
@@ -127,7 +127,7 @@ public sealed class PdfWriter
         // Font objects must exist before the page dictionary that refers to them. They are written
         // only once, on the first page.
         EnsureFont();
-        int content = Stream("/Filter /FlateDecode", Deflate(Encoding.ASCII.GetBytes(_c.ToString())));
+        int content = Stream("/Filter /FlateDecode", Deflate(Encoding.ASCII.GetBytes(_pageContent.ToString())));
         var xs = string.Join(" ", _images.Select(i => $"/{i.Name} {i.Obj} 0 R"));
         // The /Pages object number is not known until Finish, so the placeholder is substituted
         // there.

@@ -6,4 +6,4 @@ namespace Daltarel.Core.Model;
 public sealed record PresetEntry(string Id, string Path, bool Builtin, bool Hidden);
 
 public sealed record PresetImportResult(string Action, string Id, string Path,
-    System.Collections.Generic.IReadOnlyList<string> Warnings);
+    IReadOnlyList<string> Warnings);

@@ -52,7 +52,7 @@ public sealed class PresetStore
         // Ids are written in ordinal order, so the same set always produces the same file.
         var a = new JsonArray(ids.Order(StringComparer.Ordinal).Select(i => (JsonNode?)i).ToArray());
         File.WriteAllBytes(HiddenFile,
-            System.Text.Encoding.UTF8.GetBytes(ZJson.Write(a)));
+            Encoding.UTF8.GetBytes(ZJson.Write(a)));
     }
 
     /// <summary>Hide (or show again) a built-in; deleting a user preset removes the file instead.</summary>
@@ -163,7 +163,7 @@ public sealed class PresetStore
         var keys = PresetBlocks.Keys(chosen);
         var json = new JsonObject
         {
-            ["format"] = 4,
+            ["format"] = PresetSchema.FormatVersion,
             ["id"] = PresetSchema.Slug(id),
             ["name"] = name,
             ["blocks"] = new JsonArray(chosen.Select(b => (JsonNode)PresetBlocks.Raw(b)).ToArray()),

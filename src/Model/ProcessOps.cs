@@ -139,7 +139,7 @@ public static class ProcessOps
         // The user's choice, or the developer the profile actually applies.
         string m = def is null
             ? o.S("dev") ?? "standard"
-            : Daltarel.Core.Engine.ProfileFacts.AppliedDeveloper(o.S("dev") ?? "standard", def);
+            : ProfileFacts.AppliedDeveloper(o.S("dev") ?? "standard", def);
         // The slice copes with names shorter than three letters, and "standard" gives "STA".
         // Slides always show "E-6", but a push is still appended.
         string tag = def is not null && ZJson.Str(def, "type") == "slide" ? "E-6" : m[..Math.Min(3, m.Length)].ToUpperInvariant();

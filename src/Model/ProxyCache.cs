@@ -286,12 +286,11 @@ public static class ProxyCache
         foreach (string k in ghosts) entries.Remove(k);
         var all = entries.Values.ToList();
         var registry = ProjectRegistry.Load();
-        var current_ = CurrentProject;
         // stale entries: names the version-3 read path can't serve
         var stale = entries.Keys.Where(k => !IsCurrent(k)).ToHashSet();
         // Delete receives the merged map, so the byte tally includes synthesised entries.
         return Delete(ProxyTrim.Plan(new ProxyTrim.Input(
-            all, registry, current_, stale, capBytes, free ?? FreeBytes(), current, SessionStart)),
+            all, registry, CurrentProject, stale, capBytes, free ?? FreeBytes(), current, SessionStart)),
             entries);
     }
 

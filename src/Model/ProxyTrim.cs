@@ -2,11 +2,11 @@ using System.IO;
 
 namespace Daltarel.Core.Model;
 
-/// <summary>The purge rules of sections 4.6-4.7 of the adoption-flow spec, as a pure
+/// <summary>The purge rules of the proxy cache, as a pure
 /// function of the index and of the world around it. Every time is a parameter and every
 /// look at the world goes through a callback, so the whole decision runs under test with
 /// no session, no filesystem and no waiting.</summary>
-/// <remarks><para>One decision of the spec is structural rather than a figure this code
+/// <remarks><para>One decision of the rules is structural rather than a figure this code
 /// could get wrong: proxies are never deleted here. <see cref="Plan"/> returns the keys to
 /// purge and the adapter is the only code that deletes — a proxy that has left the index
 /// but is still on disk is an orphan nothing references, which is recoverable, where a
@@ -97,21 +97,21 @@ public static class ProxyTrim
             {
                 // This reads from keep, so anything taken in an earlier round drops out of its
                 // class.
-                var group_ = keep.Values.Where(e => temp[e.Key] == group).ToList();
-                if (group_.Count is 0) continue;
+                var members = keep.Values.Where(e => temp[e.Key] == group).ToList();
+                if (members.Count is 0) continue;
                 // The orphan class is taken one at a time, so it is never worth clearing a
                 // whole set when one proxy alone covers the bytes.
-                if (group is Temperature.Orphan) { pool = [group_.MinBy(e => e.LastUsed)!]; break; }
+                if (group is Temperature.Orphan) { pool = [members.MinBy(e => e.LastUsed)!]; break; }
                 // The victim project is the least recently opened registered project among the
                 // class's references.
-                var owner = group_.SelectMany(e => e.Projects).Distinct().Select(id => i.Projects.GetValueOrDefault(id))
+                var owner = members.SelectMany(e => e.Projects).Distinct().Select(id => i.Projects.GetValueOrDefault(id))
                     .OfType<ProjectRegistry.Entry>().Where(p => !Gone(p, i)).MinBy(p => p.LastOpened);
                 // No live owner at all — every reference is dead or gone — moves on to the next class.
                 if (owner is null) continue;
                 // Only proxies whose one live owner is that project are taken, so a proxy shared
                 // with another project survives this round. An empty pool falls through to the
                 // next class.
-                pool = [.. group_.Where(e => LiveOwners(e, i).Select(o => o.Id).SequenceEqual([owner.Id]))];
+                pool = [.. members.Where(e => LiveOwners(e, i).Select(o => o.Id).SequenceEqual([owner.Id]))];
                 if (pool.Count is not 0) break;
             }
             // No class offered a pool, so stop even above target rather than loop forever.

@@ -47,7 +47,6 @@ public static class RecentProjects
     public static List<(string Path, string Label)> Menu(IEnumerable<ProjectRegistry.Entry> registry,
         string? open, double? clearedAt, Func<string, bool> exists)
     {
-        const int Max = RecentProjects.Max;
         // Empty paths go first because Same and GetFullPath throw on an empty string. Every filter
         // runs before Take, so hidden rows never use up a menu slot. The strict comparison also
         // hides a project opened at the very second of the clear.

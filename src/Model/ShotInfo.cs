@@ -54,7 +54,6 @@ public sealed record ShotInfo(string? Camera, string? Lens, double? FocalMm, dou
     public static ShotInfo? From(JsonObject? o)
     {
         if (o is null) return null;
-        var date = ZJson.Dbl(o, "dateOriginal");
         return new ShotInfo(
             ZJson.Str(o, "camera"),
             ZJson.Str(o, "lens"),
@@ -62,6 +61,6 @@ public sealed record ShotInfo(string? Camera, string? Lens, double? FocalMm, dou
             ZJson.Dbl(o, "fNumber"),
             ZJson.Str(o, "shutter"),
             ZJson.Long(o, "iso") is { } iso ? (int)iso : null,
-            date is { } d ? SwiftDate.From(d).ToLocalTime() : null);
+            ZJson.Dbl(o, "dateOriginal") is { } d ? SwiftDate.From(d).ToLocalTime() : null);
     }
 }

@@ -70,7 +70,7 @@ public sealed class TrueTypeMono
         }
 
         int hm = tables["hmtx"];
-        var em = Glyph((int)'M');
+        var em = Glyph('M');
         // hmtx long metrics are 4 bytes each, with the advance first; glyphs past
         // hhea.numberOfHMetrics take the last long metric's advance.
         Advance = U16(ttf, hm + Math.Min(em, U16(ttf, tables["hhea"] + 34) - 1) * 4);      // monospace: all the same width
