@@ -32,7 +32,7 @@ public sealed partial class AppModel {
         var prev = FormatWindowKeysChanged(old, nv) ? Crop.WindowAspect(f, old) : null;
         if (storedNew) RegisterUndo(step ?? Loc.T("undo.startPrinting"));
         else if (step != null) RegisterUndo(step);
-        else if (Knobs.Change(old, nv, Profiles) is {} k) RegisterUndo(k.Item2, "frame:" + f.Id + ":" + k.Item1);
+        else if (Knobs.Change(old, nv, Profiles) is {} k) RegisterUndo(k.Msg, "frame:" + f.Id + ":" + k.Key);
         f.Process = ProcessOps.Edited(old, nv);
         f.ExportedAt = null;   // re-export required — the mark says stale
         if (FormatWindowKeysChanged(old, nv)) Crop.ApplyFormatWindowAfterChange(f, prev);
@@ -55,7 +55,7 @@ public sealed partial class AppModel {
             || ProfileFacts.IsInstant(film)) return nv;
         // The wanted format is the current option, else the film's default, else "135", normalised
         // together with the frame size.
-        var want = ProfileFacts.NormalizeFormat(ZJson.Str(nv.Options.O, "format") ?? ProfileFacts.FormatDefault(film) ?? "135", ZJson.Str(nv.Options.O, "frame_size")).Item1;
+        var want = ProfileFacts.NormalizeFormat(ZJson.Str(nv.Options.O, "format") ?? ProfileFacts.FormatDefault(film) ?? "135", ZJson.Str(nv.Options.O, "frame_size")).Format;
         var allowed = ProfileFacts.AllowedFormats(film);
         // An empty allowed list means the stock restricts nothing.
         if (allowed.Contains(want) || allowed.Length == 0) return nv;
@@ -189,7 +189,7 @@ public sealed partial class AppModel {
         // built-in, and then undo trashes the new file instead.
         var before = ps.Entry(doc.Id) is { Builtin: false } e0 && e0.Path is {} bp && File.Exists(bp) ? File.ReadAllBytes(bp) : null;
         string path;
-        try { path = ps.Write(doc, null); }
+        try { path = ps.Write(doc); }
         catch (IOException ex) { Status = Loc.T("preset.saveFailed", new Dictionary<string, object> { ["error"] = ex.Message }); return null; }
         // The written bytes are kept so redo can rewrite them.
         var after = File.ReadAllBytes(path);
@@ -237,7 +237,7 @@ public sealed partial class AppModel {
     }
     public void DuplicatePreset(string id) {
         if (Presets is not { } ps) return;
-        try { var new_ = ps.Duplicate(id); Status = Loc.T("preset.copied", new Dictionary<string, object> { ["file"] = Path.GetFileName(new_) }); }
+        try { var copy = ps.Duplicate(id); Status = Loc.T("preset.copied", new Dictionary<string, object> { ["file"] = Path.GetFileName(copy) }); }
         catch (Exception ex) when (ex is PresetError or IOException) {
             Status = Loc.T("preset.copyFailed", new Dictionary<string, object> { ["error"] = ex.Message });
         }

@@ -1,4 +1,3 @@
-using System.Collections;
 using Daltarel.Core.Model;
 using System.Text.Json.Nodes;
 
@@ -286,11 +285,11 @@ public sealed partial class AppModel {
         var vis = VisibleIds;
         _selection.IntersectWith(vis);
         if (Cursor is {} c && !vis.Contains(c)) _cursor = null;
-        if (_cursor == null) _cursor = vis.Count > 0 ? vis[0] : (Guid?)null;
+        if (_cursor == null) _cursor = vis.Count > 0 ? vis[0] : null;
         if (_cursor is {} k) {
             _selection.Add(k);
             // An anchor that dropped out of the selection is moved onto the cursor.
-            if (Anchor is {} a && _selection.Contains(a)) { } else { Anchor = k; }
+            if (Anchor is not {} a || !_selection.Contains(a)) Anchor = k;
         } else { _selection.Clear(); Anchor = null; }
     }
 

@@ -144,8 +144,7 @@ public sealed class Catalog
             .Select(n => (Name: n, Json: _store.Load("films", n)))
             .OrderBy(x => x.Json == null ? (TypeRank.Count, "", "", 0, x.Name) : FilmSortKey(x.Json)))
         {
-            JsonObject? s = p;
-            Films.Add(new ProfileItem(id, Shown(s) ?? id));
+            Films.Add(new ProfileItem(id, Shown(p) ?? id));
         }
         // Grain-less and neutral films: their own group goes first, never mixed with
         // "Color". Spectral B&W goes right after the B&W section, not interleaved with pans.
@@ -353,10 +352,8 @@ public sealed class Catalog
             // to the family met first, and options keep the sorted order.
             if (index.TryGetValue(famId, out int at))
             {
-                PaperFamily f = result[at]; ProfileItem[] opts = new ProfileItem[f.Options.Count + 1];
-                int i2 = 0;
-                foreach (ProfileItem o in f.Options) opts[i2++] = o;
-                opts[i2] = option; result[at] = f with { Options = opts };
+                PaperFamily f = result[at];
+                result[at] = f with { Options = [.. f.Options, option] };
             }
             else
             {

@@ -13,10 +13,10 @@ public readonly record struct CropAspectKind(string Kind, double Value = 0)
     public static CropAspectKind Ratio(double v) => new("ratio", v);
 
     public static readonly CropAspectKind[] Ladder =
-        [Free, Format, Ratio(1), Ratio(1.25), Ratio(1.5), Ratio((double)4 / 3), Ratio((double)16 / 9)];
+        [Free, Format, Ratio(1), Ratio(1.25), Ratio(1.5), Ratio(4.0 / 3), Ratio(16.0 / 9)];
 
     private static readonly (int w, int h, double v)[] Named =
-        [(1, 1, 1), (5, 4, 1.25), (3, 2, 1.5), (4, 3, (double)4 / 3), (16, 9, (double)16 / 9)];
+        [(1, 1, 1), (5, 4, 1.25), (3, 2, 1.5), (4, 3, 4.0 / 3), (16, 9, 16.0 / 9)];
 
     /// <summary>
     /// Title for this aspect; <paramref name="portrait"/> flips N:M (free and format are localized).

@@ -9,7 +9,7 @@ using Daltarel.Core.Model;
 // aspect kind of the open frame, and the conversion back to the stored crop.
 public sealed class CropTool(AppModel m)
 {
-    AppModel tl = m;
+    AppModel _model = m;
 
     public bool Mode { get; private set; } = false;
     public Rect Rect { get; private set; }
@@ -41,7 +41,7 @@ public sealed class CropTool(AppModel m)
 
     public event Action? Changed;
 
-    public Frame? Frame => tl.Screen == ScreenKind.Develop ? tl.CurrentFrame : null;
+    public Frame? Frame => _model.Screen == ScreenKind.Develop ? _model.CurrentFrame : null;
 
     // Source pixel dimensions of a frame, before its rotation.
     public Func<Guid, (int W, int H)?> SourceShape { get; set; } = _ => null;
@@ -129,9 +129,9 @@ public sealed class CropTool(AppModel m)
         // An unchanged value writes nothing and returns false. Together with the half-pixel rule
         // in `Value`, this means reapplying the same window is a no-op.
         if (v == f.Crop) return false;
-        tl.SetCrop(f.Id, v, false);
+        _model.SetCrop(f.Id, v, false);
         // The open session is rebuilt only when it shows this very frame.
-        if (Mode && tl.Cursor == f.Id) { Refresh(); Changed?.Invoke(); }
+        if (Mode && _model.Cursor == f.Id) { Refresh(); Changed?.Invoke(); }
         return true;
     }
 
@@ -197,15 +197,15 @@ public sealed class CropTool(AppModel m)
     }
 
     // Under A/B the crop mode is unreachable.
-    public bool KeyEnabled => tl.Cursor is not null && !tl.AbEnabled;
+    public bool KeyEnabled => _model.Cursor is not null && !_model.AbEnabled;
     public void Key()
     {
         if (!KeyEnabled) return;
         // In Develop, `C` toggles straight away
-        if (tl.Screen == ScreenKind.Develop) { Toggle(); return; }
+        if (_model.Screen == ScreenKind.Develop) { Toggle(); return; }
         // Outside Develop, the cursor frame is opened first, then the crop mode is entered.
-        if (tl.Cursor is not { } id) return;
-        tl.OpenFrame(id);
+        if (_model.Cursor is not { } id) return;
+        _model.OpenFrame(id);
         Enter();
     }
 
@@ -216,7 +216,7 @@ public sealed class CropTool(AppModel m)
 
     public void Enter()
     {
-        if (tl.Screen != ScreenKind.Develop || Frame is not { } f || tl.AbEnabled) return;
+        if (_model.Screen != ScreenKind.Develop || Frame is not { } f || _model.AbEnabled) return;
         var (w, h) = SourceSize(f);
         if (w <= 0 || h <= 0) return;
         // Every entry rebuilds from the stored crop.
@@ -286,7 +286,7 @@ public sealed class CropTool(AppModel m)
     public void ApplyAndExit()
     {
         // Only applying writes the crop, with true. Cancelling writes nothing.
-        if (Frame is { } f) tl.SetCrop(f.Id, Value(f, Rect, Angle), true);
+        if (Frame is { } f) _model.SetCrop(f.Id, Value(f, Rect, Angle), true);
         Leave();
     }
 
@@ -346,11 +346,11 @@ public sealed class CropTool(AppModel m)
             if (Mode && Frame is { } f) return SessionTouched(f);
             // Outside the Library, only the cursor frame is a target. With no cursor, there are
             // none.
-            List<Guid> targets = tl.Screen != ScreenKind.Grid
-                ? tl.Cursor is { } c ? [c] : []
-                : tl.ActionTargets;
+            List<Guid> targets = _model.Screen != ScreenKind.Grid
+                ? _model.Cursor is { } c ? [c] : []
+                : _model.ActionTargets;
             // Ids with no matching frame are skipped.
-            return targets.Any(id => tl.Project.Frames.FirstOrDefault(x => x.Id == id) is { } t && t.Crop is not null);
+            return targets.Any(id => _model.Project.Frames.FirstOrDefault(x => x.Id == id) is { } t && t.Crop is not null);
         }
     }
 
@@ -366,24 +366,24 @@ public sealed class CropTool(AppModel m)
     public void ResetTargets()
     {
         if (Mode && Frame is not null) { ResetInSession(); return; }
-        List<Guid> targets = tl.Screen != ScreenKind.Grid
-            ? tl.Cursor is { } c ? [c] : []
-            : tl.ActionTargets;
-        var resets = targets.Where(id => tl.Project.Frames.FirstOrDefault(x => x.Id == id) is { } t && t.Crop is not null).ToList();
+        List<Guid> targets = _model.Screen != ScreenKind.Grid
+            ? _model.Cursor is { } c ? [c] : []
+            : _model.ActionTargets;
+        var resets = targets.Where(id => _model.Project.Frames.FirstOrDefault(x => x.Id == id) is { } t && t.Crop is not null).ToList();
         if (resets.Count == 0) return;
         // A single reset passes true to `SetCrop` itself. Several resets share one registered undo
         // entry that names their count, and each write passes false.
         if (resets.Count == 1)
         {
-            tl.SetCrop(resets[0], null, true);
+            _model.SetCrop(resets[0], null, true);
         }
         else
         {
-            tl.RegisterUndo(Loc.T("undo.resetCrop", new Dictionary<string, object> { ["n"] = resets.Count }), default);
-            foreach (var id in resets) tl.SetCrop(id, null, false);
+            _model.RegisterUndo(Loc.T("undo.resetCrop", new Dictionary<string, object> { ["n"] = resets.Count }));
+            foreach (var id in resets) _model.SetCrop(id, null, false);
         }
         // Listeners are notified once, after all writes.
-        tl.Notify();
+        _model.Notify();
     }
 
     public void SetAspect(CropAspectKind k)
@@ -450,7 +450,7 @@ public sealed class CropTool(AppModel m)
         // A scale of 1 or more means the rect already fits as it is.
         if (scale >= 1) return r;
         // The scaled box is shifted back inside wherever its rotated corners still stick out.
-        var fitted = NudgeInside(Native.CropScale(box, scale, W, H, 64), angle, W, H);
+        var fitted = NudgeInside(Native.CropScale(box, scale, W, H, (int)MinSidePx), angle, W, H);
         return new Rect(fitted.X * w, fitted.Y * h, fitted.W * w, fitted.H * h);
     }
 
@@ -460,10 +460,10 @@ public sealed class CropTool(AppModel m)
         // The tolerance here is 1e-6, far tighter than the 0.5 px used by `ClampedToAngle`.
         if (Native.CropFits(c, angle, W, H, 1e-6)) return c;
         var corners = Native.CropCorners(c, angle, W, H);
-        double minX = corners.Min(p => p.Item1);
-        double maxX = corners.Max(p => p.Item1);
-        double minY = corners.Min(p => p.Item2);
-        double maxY = corners.Max(p => p.Item2);
+        double minX = corners.Min(p => p.X);
+        double maxX = corners.Max(p => p.X);
+        double minY = corners.Min(p => p.Y);
+        double maxY = corners.Max(p => p.Y);
         // The shift is taken from the corner extents in image axes. When both sides overflow, the
         // low side wins.
         double dx = minX < 0 ? -minX : maxX > W ? W - maxX : 0;

@@ -6,7 +6,7 @@ public static class ExportPrefs
     /// <summary>
     /// Each read builds a new settings instance, so it sees the latest saved values.
     /// </summary>
-    static AppSettings S => new(null);
+    static AppSettings S => new();
 
     /// <summary>
     /// A stored scale counts only if it matches an entry in Scales within 1e-9; otherwise it is 1.
@@ -25,5 +25,5 @@ public static class ExportPrefs
     /// </summary>
     public static int SheetCols { get => S.GetDouble("lastSheetCols") is { } d && d is >= 1 and <= 8 ? (int)d : 6; set => Save(s => s.Set("lastSheetCols", (double)value)); }
 
-    static void Save(Action<AppSettings> a) { var s = new AppSettings(null); a(s); s.Save(); }
+    static void Save(Action<AppSettings> a) { var s = new AppSettings(); a(s); s.Save(); }
 }

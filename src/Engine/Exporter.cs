@@ -5,14 +5,14 @@ namespace Daltarel.Core.Engine;
 
 public sealed class Exporter
 {
-    AppModel m;
-    FrameRender r;
-    System.Threading.SynchronizationContext uiCtx;
+    AppModel _model;
+    FrameRender _render;
+    SynchronizationContext _ui;
     volatile bool _cancel;
 
-    public Exporter(AppModel m, FrameRender r, System.Threading.SynchronizationContext ui)
+    public Exporter(AppModel m, FrameRender r, SynchronizationContext ui)
     {
-        this.m = m; this.r = r; uiCtx = ui;
+        _model = m; _render = r; _ui = ui;
         Progress = "";
     }
 
@@ -27,8 +27,8 @@ public sealed class Exporter
     void Post(Action a)
     {
         // With no context, the action runs inline on the calling thread.
-        if (uiCtx == null) a();
-        else uiCtx.Post(_ => a(), null);
+        if (_ui == null) a();
+        else _ui.Post(_ => a(), null);
     }
 
     public void Stop()
@@ -45,20 +45,20 @@ public sealed class Exporter
     // Everything the render thread needs, captured on the UI thread before a frame.
     public ExportItem Prepare(Frame f, string stem, OutputMetadata meta)
     {
-        var ps = m.Project.EffectiveProcess(f);
-        var path = FileResolver.Resolve(f, m.ProjectDir).Path;
-        var src = r.Store.ShapeOf(f, path, r.DecodeWb(f));
+        var ps = _model.Project.EffectiveProcess(f);
+        var path = FileResolver.Resolve(f, _model.ProjectDir).Path;
+        var src = _render.Store.ShapeOf(f, path, _render.DecodeWb(f));
         // With src null, Shape and Stats stay null, so PlannedSize returns null and RenderOne
         // probes the file again under the job's own white balance.
-        if (src != null && src.IsRaw && src.Wb != r.DecodeWb(f)) src = null;   // stale decode — probed below
-        return new(f.Id, stem, path, f.Fingerprint, r.DecodeWb(f),
-                   ps == null ? null : CoreOptions.For(m.Project, f, r.CropGate, fullRaster: true)?.ToJsonString(),
-                   ps == null ? null : CoreOptions.For(m.Project, f, r.CropGate, fullRaster: false)?.ToJsonString(),
-                   ps?.Stock, ps?.Lens, ps?.ResolvedPaper(m.Profiles),
+        if (src != null && src.IsRaw && src.Wb != _render.DecodeWb(f)) src = null;   // stale decode — probed below
+        return new(f.Id, stem, path, f.Fingerprint, _render.DecodeWb(f),
+                   ps == null ? null : CoreOptions.For(_model.Project, f, _render.CropGate, fullRaster: true)?.ToJsonString(),
+                   ps == null ? null : CoreOptions.For(_model.Project, f, _render.CropGate, fullRaster: false)?.ToJsonString(),
+                   ps?.Stock, ps?.Lens, ps?.ResolvedPaper(_model.Profiles),
                    f.Crop, src?.Stats,
                    src == null ? null : (src.FullWidth, src.FullHeight),
                    meta, Key(ps), f.Orient,
-                   SourceRules.Exposure(m.Project.DisplayProcess(f).Options.S("src_exposure")), src?.IsRaw);
+                   SourceRules.Exposure(_model.Project.DisplayProcess(f).Options.S("src_exposure")), src?.IsRaw);
     }
 
     /// <summary>
@@ -94,7 +94,7 @@ public sealed class Exporter
                         // Only raw originals get a source gain. Everything else is written at 1.0.
                         double gain = full.IsRaw ? Native.SourceGain(job.SrcExposure, StatsOf(job, full)) : 1.0;
                         var view = FrameRender.OriginalView(job.Orient.GetValueOrDefault(), job.Crop, new LinearImage(full.Width, full.Height, full.Pixels), gain);
-                        ExportMath.WriteJpeg(master, view.Px, view.Width, view.Height, 95, job.Meta);
+                        ExportMath.WriteJpeg(master, view.Px, view.Width, view.Height, ExportMath.JpegQuality, job.Meta);
                         // No render → no GPU handle → nothing to watch.
                     }
                     else { RenderOne(job, master, opt, ref socialFallback); GpuWatch.Poll(); }
@@ -111,14 +111,14 @@ public sealed class Exporter
                         Progress = Loc.T(job.RenderOptions == null ? "export.doneOriginal" : "export.doneFrame", new Dictionary<string, object?> { ["n"] = n, ["total"] = jobs.Count, ["name"] = job.Stem, ["sec"] = Fmt.Number(dt, 1) });
                         Task_.Done = n; Task_.FrameFraction = 0;
                         Task_.FrameTimes.Add(dt);
-                        var f2 = m.Project.Frame(job.Id);
+                        var f2 = _model.Project.Frame(job.Id);
                         // A frame is marked exported only if it still exists and its effective
                         // process still matches the key captured in Prepare. Frames edited during
                         // the export, and originals written unchanged, stay unmarked.
-                        if (f2 != null && Key(m.Project.EffectiveProcess(f2)) == job.ProcessKey && job.RenderOptions != null)
+                        if (f2 != null && Key(_model.Project.EffectiveProcess(f2)) == job.ProcessKey && job.RenderOptions != null)
                         {
                             f2.ExportedAt = DateTime.UtcNow; f2.ExportedName = Path.GetFileName(master);
-                            m.Notify();
+                            _model.Notify();
                         }
                         Changed?.Invoke();
                     });
@@ -157,7 +157,7 @@ public sealed class Exporter
     // else the whole file.
     static int DecodeLong(ExportItem job, (int W, int H) shape)
     {
-        int tier = Native.FrameCaps(shape.W, shape.H, job.CapsOptions, job.Stock).Item1;
+        int tier = Native.FrameCaps(shape.W, shape.H, job.CapsOptions, job.Stock).Master;
         // A cropped render needs `tier` of its own long edge, so the decode scales by the crop.
         int decode = tier <= 0 ? 0 : job.Crop == null ? tier : (int)Math.Round(tier *
             Tiers.CropDecodeFactor(job.Crop, shape.W, shape.H));
@@ -199,7 +199,7 @@ public sealed class Exporter
     {
         var shape = job.Shape; var stats = job.Stats;
         // A known shape skips the probe; a raw also needs its statistics.
-        bool jobIsRaw = job.IsRaw ?? Daltarel.Core.Model.FolderScan.IsRaw(job.Path);
+        bool jobIsRaw = job.IsRaw ?? FolderScan.IsRaw(job.Path);
         if (shape == null || (stats == null && jobIsRaw))
         {
             // One decode gives the full size and, for raws, the statistics.
@@ -243,9 +243,9 @@ public sealed class Exporter
         {
             var (ow, oh) = ExportMath.Scaled(img.Width, img.Height, opt.Scale);
             var (rw, rh, ro2) = Native.Resize(src, img.Width, img.Height, ow, oh);
-            ExportMath.WriteJpeg(master, ro2, rw, rh, 95, job.Meta);
+            ExportMath.WriteJpeg(master, ro2, rw, rh, ExportMath.JpegQuality, job.Meta);
         }
-        else ExportMath.WriteJpeg(master, src, img.Width, img.Height, 95, job.Meta);
+        else ExportMath.WriteJpeg(master, src, img.Width, img.Height, ExportMath.JpegQuality, job.Meta);
         Post(() => { var t = Task_; if (t != null) t.FrameFraction = opt.Social ? 0.75 : 0.95; Changed?.Invoke(); });
         if (!opt.Social) return;
         // The social factor is taken from the rendered size, not from the scaled master.
@@ -259,13 +259,13 @@ public sealed class Exporter
         }
         else { px = src.ToArray(); sw = img.Width; sh = img.Height; }
         var sp = ExportMath.SocialOutputPath(master, "_social", ".jpg");
-        try { ExportMath.WriteJpeg(sp, px, sw, sh, 98, job.Meta); }
+        try { ExportMath.WriteJpeg(sp, px, sw, sh, ExportMath.SocialJpegQuality, job.Meta); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             // The fallback writes next to the master under the same file name. If this write also
             // fails, the exception reaches Run's handler and ends the batch.
-            ExportMath.WriteJpeg(Path.Combine(Path.GetDirectoryName(master)!, Path.GetFileName(sp)), px, sw, sh, 98, job.Meta);
-            socialFallback = Loc.T("export.socialFallback", new Dictionary<string, object?> { ["dir"] = "social" });
+            ExportMath.WriteJpeg(Path.Combine(Path.GetDirectoryName(master)!, Path.GetFileName(sp)), px, sw, sh, ExportMath.SocialJpegQuality, job.Meta);
+            socialFallback = Loc.T("export.socialFallback", new Dictionary<string, object?> { ["dir"] = ExportMath.SocialDir });
         }
     }
 }

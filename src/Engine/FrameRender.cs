@@ -146,8 +146,8 @@ public sealed class FrameRender : IDisposable
             var s = f == null ? null : Store.Shape(f.Id);
             // 2048 stands in while the source shape is unknown; 4096 before the display has laid
             // out.
-            if (s == null) return 2048;
-            if (FitLong <= 0) return 4096;
+            if (s == null) return Tiers.ProxyLong;
+            if (FitLong <= 0) return Tiers.FineLong;
             var caps = CapsOf(f);
             var cap = Caps.DecodeCapLong(caps.MasterLong, f, Shape(f.Id));
             var decodeLong = FrameStore.DecodeLong(Math.Max(s.FullWidth, s.FullHeight), cap);
@@ -213,7 +213,7 @@ public sealed class FrameRender : IDisposable
     {
         var s = Store.Shape(id);
         // Null while the store has no shape for the frame.
-        return s == null ? (((int W, int H)?)null) : (s.FullWidth, s.FullHeight);
+        return s == null ? null : (s.FullWidth, s.FullHeight);
     }
     public Caps.Of CapsOf(Frame f) => Caps.For(Project, f, CropGate, Shape(f.Id));
 
@@ -394,7 +394,7 @@ public sealed class FrameRender : IDisposable
         Clock.Begin(Cursor, DetailTier.Working, want, null);
         // Big tiers wait at least 0.6 s. A 0.25 s delay with a wanted 6000 px fires at 0.6 s; a
         // wanted 3000 px fires at 0.25 s.
-        var at = want > 4096 ? Math.Max(delay, 0.6) : delay;
+        var at = want > Tiers.FineLong ? Math.Max(delay, 0.6) : delay;
         _fineWork = After(at, () => RenderFine(ticket, 0));
         Changed?.Invoke();
     }
@@ -429,7 +429,7 @@ public sealed class FrameRender : IDisposable
         var want = longSide > 0 ? longSide : NeededDetailLong;
 
         // A small working tier that is already on screen needs no re-render — go on to the master.
-        if (longSide == 0 && want <= 2048 && ShownLong >= want)
+        if (longSide == 0 && want <= Tiers.ProxyLong && ShownLong >= want)
         {
             Clock.End(false);
             ScheduleMaster(ticket);
@@ -510,9 +510,9 @@ public sealed class FrameRender : IDisposable
     {
         var f = Frame; if (f == null) return;
         var src = Store.Source(f.Id); if (src == null) return;
-        var api = OriginalView(f, new LinearImage(src.ProxyW, src.ProxyH, src.Proxy),
+        var view = OriginalView(f, new LinearImage(src.ProxyW, src.ProxyH, src.Proxy),
             OriginalGain(f), crop: false);
-        Renderer.Submit(key, new KeyedRenderer.Request(api.Px, api.Width, api.Height, null, "", "", ""),
+        Renderer.Submit(key, new KeyedRenderer.Request(view.Px, view.Width, view.Height, null, "", "", ""),
             o => { if (o != null) done(o); });
     }
 

@@ -207,7 +207,7 @@ public sealed class FrameStore
         string wbMode, Action<LinearImage?> done)
     {
         var longSide = DecodeLong(requested, capLongPx);
-        var atFull = longSide > 4096;
+        var atFull = longSide > Tiers.FineLong;
         int drops;
         lock (_lock)
         {
@@ -253,14 +253,14 @@ public sealed class FrameStore
                 {
                     // Dropped while decoding (a new white balance): handed on, not cached.
                     if (drops != _detailDrops) { }
-                    else if (img.Long > 4096) _big = (f.Id, img);
+                    else if (img.Long > Tiers.FineLong) _big = (f.Id, img);
                     else
                     {
                         _fine[f.Id] = img;
                         _fineOrder.Remove(f.Id); _fineOrder.Add(f.Id);
                         // Only the two most recently used renders are kept, and the oldest is
                         // dropped first.
-                        while (_fineOrder.Count > 2)
+                        while (_fineOrder.Count > Tiers.FineCacheCount)
                         {
                             _fine.Remove(_fineOrder[0]);
                             _fineOrder.RemoveAt(0);
@@ -326,7 +326,7 @@ public sealed class FrameStore
     public static FrameSource DecodeProxyUncached(string path, string wbMode,
         Native.ImageInfo? info = null)
     {
-        var raw = Daltarel.Core.Model.FolderScan.IsRaw(path);
+        var raw = FolderScan.IsRaw(path);
         // The third argument selects a half-resolution decode, so RAW proxies come at half size
         // and JPEGs at full size.
         var lin = Native.LoadLinear(path, wbMode, raw);
@@ -339,7 +339,7 @@ public sealed class FrameStore
             (w, h) = raw ? (img.Width * 2, img.Height * 2) : (img.Width, img.Height);
         (w, h) = OrientedTo((w, h), img);
         var half = ProxyCache.HalfFor(img.Long);
-        var proxy = half ? img.Fit(2048) : img;
+        var proxy = half ? img.Fit(ProxyCache.ProxyTier) : img;
         return new FrameSource(proxy.Width, proxy.Height, half ? ProxyCache.ThroughHalf(proxy.Px) : proxy.Px,
             stats, w, h, lin.IsRaw, wbMode, half);
     }
@@ -360,7 +360,7 @@ public sealed class FrameStore
     /// decode when the request is at most half the source's long side.</summary>
     public static LinearImage DecodeDetail(string path, int longSide, string wbMode)
     {
-        var raw = Daltarel.Core.Model.FolderScan.IsRaw(path);
+        var raw = FolderScan.IsRaw(path);
         var half = false;
         if (raw)
         {

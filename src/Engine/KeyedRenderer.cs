@@ -125,10 +125,10 @@ public sealed class KeyedRenderer : IDisposable {
                 var (key, r, done) = item.Value;
                 Outcome result;
                 try { result = new Outcome.Done(Render(r)); }
-                catch (NativeError e) when (e.Status == 6) {
+                catch (NativeError e) when (e.Status == Cancelled) {
                     result = new Outcome.Stale(); // engine cooperative-cancel verdict
                 }
-                catch (Exception e) { result = IsStale(key) ? (Outcome)new Outcome.Stale() : new Outcome.Failed(e); }
+                catch (Exception e) { result = IsStale(key) ? new Outcome.Stale() : new Outcome.Failed(e); }
                 lock (_lock) _running = null;
                 // Test doubles skip the native GPU poll.
                 if (RenderOverride is null) GpuWatch.Poll();
@@ -139,8 +139,7 @@ public sealed class KeyedRenderer : IDisposable {
                     d.Output.Image?.Dispose(); // verdict: drop + free
                     result = new Outcome.Stale();
                 }
-                var res = result;
-                Post(() => done(res));
+                Post(() => done(result));
             }
         }
     }

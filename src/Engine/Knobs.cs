@@ -132,7 +132,7 @@ public static class Knobs
         // or no disc of the new lens matches both, the glow knob label is used instead.
         if (store != null && !Same(old.Options, @new.Options, "glow_mult") && !Same(old.Options, @new.Options, "glow_radius_mult"))
             if (Disc(store, @new.Lens, @new.Options.D("glow_mult"), @new.Options.D("glow_radius_mult")) is { } disc)
-                return ("disc", Loc.T("knob.disc", new Dictionary<string,object?>{["name"]=disc.name}));
+                return ("disc", Loc.T("knob.disc", new Dictionary<string,object?>{["name"]=disc.Name}));
         // This takes the first changed knob in All order, so e.g. ev wins over grainMult.
         if (KnobDiffs(old.Options, @new.Options) is [var f, ..]) return f;
         // Settings that differ only in something no knob covers get the generic process label.
@@ -165,7 +165,7 @@ public static class Knobs
     /// <summary>
     /// A disc missing its glow values carries 1, and a missing id or name becomes an empty string.
     /// </summary>
-    public sealed record SieveDisc(string Id, string name, double GlowMult, double GlowRadiusMult);
+    public sealed record SieveDisc(string Id, string Name, double GlowMult, double GlowRadiusMult);
 
     /// <summary>Диск, у которого оба множителя совпадают с заданными с точностью 1e-6.</summary>
     public static SieveDisc? Disc(ProfileStore store, string lens, double mult, double radius) =>

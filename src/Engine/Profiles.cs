@@ -311,7 +311,7 @@ public sealed class RackVisibility
         {
             var s = Options.S("frame_style") ?? "none";
             // A saved "wide" that is no longer offered is shown as "thin", not dropped.
-            return s == "wide" && ((IsCollodion || IsPlateFormat)) ? "thin" : s;
+            return s == "wide" && (IsCollodion || IsPlateFormat) ? "thin" : s;
         }
     }
     /// <summary>

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using Daltarel.Core.Model;
 
 namespace Daltarel.Core.Engine;
@@ -30,7 +29,7 @@ public partial class ThumbService
 
     public void Flush(bool wait = true)
     {
-        System.Threading.Tasks.Task prev, mine;
+        Task prev, mine;
         List<KeyValuePair<string, (Guid Id, bool Orig, Func<Tiles.Bgra> Tile)>> batch;
         _quiet?.Cancel();
         // Stale keys to remove once the replacements are written.
@@ -61,7 +60,7 @@ public partial class ThumbService
             }
             prev = _writing;
             // Chained under the lock, so two flushes at once still write their batches in turn.
-            _writing = mine = System.Threading.Tasks.Task.Run(async () =>
+            _writing = mine = Task.Run(async () =>
             {
                 // Batches are written in order. Removals follow the stores, so a replacement exists
                 // before the old key goes. A batch that failed does not stop the ones after it.

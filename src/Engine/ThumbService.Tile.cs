@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using Daltarel.Core.Model;
 
 namespace Daltarel.Core.Engine;

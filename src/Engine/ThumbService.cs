@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using Daltarel.Core.Model;
 
 namespace Daltarel.Core.Engine;
@@ -14,10 +13,10 @@ public sealed partial class ThumbService
 
     private readonly AppModel _model;
     private readonly FrameRender _render;
-    private readonly System.Threading.SynchronizationContext? _ui;
+    private readonly SynchronizationContext? _ui;
     // Default memory budget: a share of physical RAM, clamped to 256 MB–2 GB.
     public static long DefaultLimit =>
-        System.Math.Clamp(FrameStore.PhysicalBytes / 48, 256L * 1024 * 1024, 2048L * 1024 * 1024);
+        Math.Clamp(FrameStore.PhysicalBytes / 48, 256L * 1024 * 1024, 2048L * 1024 * 1024);
 
     /// Memory budget for resident renderings; enforced when a rendering is shown.
     public long Limit { get; set; } = DefaultLimit;
@@ -36,7 +35,7 @@ public sealed partial class ThumbService
     public double DisplayScale { get; set; } = 1;
 
     /// <summary>Whether the thumbnail size at the current display scale needs full P renders.</summary>
-    public bool NeedsP => _model.Project.ThumbSize * System.Math.Max(DisplayScale, 1) > 1024;
+    public bool NeedsP => _model.Project.ThumbSize * Math.Max(DisplayScale, 1) > Tiers.ThumbLong;
 
     /// <summary>The cache key of the image the filmstrip shows for one frame.</summary>
     public string Key(Frame f) => _render.ViewKeyOf(f, _model.ShowOriginals);
@@ -84,12 +83,12 @@ public sealed partial class ThumbService
     // The write-behind chain; each batch runs after the previous one.
     private Task _writing = Task.CompletedTask;
 
-    public ThumbService(AppModel model, FrameRender render, System.Threading.SynchronizationContext? ui = null)
+    public ThumbService(AppModel model, FrameRender render, SynchronizationContext? ui = null)
     {
         _model = model;
         _render = render;
         // Callbacks are marshalled to this context; without one they run inline.
-        _ui = ui ?? System.Threading.SynchronizationContext.Current;
+        _ui = ui ?? SynchronizationContext.Current;
         // The scanner's P render becomes the frame's persisted tile as soon as it arrives.
         render.PShotArrived += (f, p) =>
         {
@@ -143,7 +142,7 @@ public sealed partial class ThumbService
             // A discarded job takes no slot, so the loop goes on to the next one.
             if (_wanted.GetValueOrDefault(j.F.Id) != j.Want) continue;   // gone cold before its turn
             _inFlight++;
-            PeakInFlight = System.Math.Max(PeakInFlight, _inFlight);
+            PeakInFlight = Math.Max(PeakInFlight, _inFlight);
             var src = FileResolver.Resolve(j.F, _model.ProjectDir).Path;
             _render.Store.Load(j.F, src, _render.DecodeWb(j.F),
                 (s, err) => { lock (_gate) Loaded(j, s, err); });

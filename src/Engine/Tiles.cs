@@ -19,7 +19,7 @@ public static class Tiles
     /// <summary>The 1024-px display tile from linear RGB rows at their own resolution: the source is fitted with <see cref="LinearImage.FitSize"/>, area-mean resized with <see cref="Downscale"/> when the size changes, then encoded to sRGB.</summary>
     public static Bgra Tile(float[] rgb, int w, int h)
     {
-        var (tw, th) = LinearImage.FitSize(w, h, 1024);
+        var (tw, th) = LinearImage.FitSize(w, h, Tiers.ThumbLong);
         // At full size the caller's own array is encoded, with no copy.
         var src = tw == w && th == h ? rgb : Downscale(rgb, w, h, tw, th); // full size: the tile is already there
         return new(Srgb8.ToBgra(src, tw, th), tw, th);

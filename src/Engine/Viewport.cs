@@ -52,11 +52,11 @@ public sealed class Viewport
     {
         get
         {
-            var long_ = Math.Max(FitW, FitH);
-            if (long_ <= 0 || SourceLong <= 0) return 1.0;
+            var fitLong = Math.Max(FitW, FitH);
+            if (fitLong <= 0 || SourceLong <= 0) return 1.0;
             // For example, with a 6000 px source, display scale 2 and a 1500 px fit long edge, 1:1
             // is zoom 2.
-            return SourceLong / Math.Max(DisplayScale, 1e-6) / long_;
+            return SourceLong / Math.Max(DisplayScale, 1e-6) / fitLong;
         }
     }
 
@@ -104,9 +104,8 @@ public sealed class Viewport
     {
         if (FitW <= 0) return;
         var fit = Math.Abs(percent - FitPercent) < 0.01;
-        // The clamp matches MinZoom and MaxZoom. Pan is scaled by the zoom ratio so the centre
-        // point stays put.
-        var z = fit ? 1.0 : Math.Clamp(percent / 100.0 * OneToOne, 0.5, 8.0);
+        // Pan is scaled by the zoom ratio so the centre point stays put.
+        var z = fit ? 1.0 : Math.Clamp(percent / 100.0 * OneToOne, MinZoom, MaxZoom);
         var ratio = z / Math.Max(Zoom, 1e-6);
         Zoom = z;
         if (fit) PanX = PanY = 0; // the FIT rung is an exact landing
@@ -116,7 +115,7 @@ public sealed class Viewport
 
     public void SetZoom(double z, double px, double py)
     {
-        var newZ = Math.Clamp(z, 0.5, 8.0);
+        var newZ = Math.Clamp(z, MinZoom, MaxZoom);
         var cx = px - PanelW / 2;
         var cy = py - PanelH / 2;
         var ratio = newZ / Math.Max(Zoom, 0.0001);
