@@ -100,7 +100,7 @@ public sealed class PresetStore
         if (Directory.Exists(UserDir))
             foreach (string f in Directory.EnumerateFiles(UserDir))
                 known.Add(Path.GetFileNameWithoutExtension(f));
-        var stale = h.Where(h2 => !known.Contains(h2)).ToHashSet(StringComparer.Ordinal);
+        var stale = h.Where(id => !known.Contains(id)).ToHashSet(StringComparer.Ordinal);
         if (stale.Count > 0) WriteHidden(h.Except(stale));
         return stale;
     }
@@ -319,9 +319,9 @@ public sealed class PresetStore
             // stay in it unchanged.
             var embedded = ZJson.Clone(doc.Embedded);
             // The keys are materialised first because the loop reassigns embedded[kind].
-            foreach (var (kind, bag0) in embedded.ToList())
+            foreach (var (kind, node) in embedded.ToList())
             {
-                if (bag0 is not JsonObject bag || !ProfileStore.Kinds.Contains(kind)) continue;
+                if (node is not JsonObject bag || !ProfileStore.Kinds.Contains(kind)) continue;
                 var keep = new JsonObject();
                 foreach (var (name, def) in bag.ToList())
                 {
