@@ -154,8 +154,8 @@ public sealed partial class AppModel {
         }
         var ids = SettingsTargets; if (ids.Count == 0) return;
         RegisterUndo(name);
-        foreach (var id2 in ids) {
-            if (Project.Frame(id2) is not { } f) continue;
+        foreach (var frameId in ids) {
+            if (Project.Frame(frameId) is not { } f) continue;
             // A frame without its own process starts from the project default, and the preset is
             // laid over that.
             var cur = Project.DisplayProcess(f).Clone();
@@ -164,7 +164,7 @@ public sealed partial class AppModel {
             var prev = Crop.WindowAspect(f);
             f.Process = cur; f.ExportedAt = null;
             Crop.ApplyFormatWindowAfterChange(f, prev, true);
-            FrameChanged?.Invoke(id2);
+            FrameChanged?.Invoke(frameId);
         }
         // Only a group apply reports in the status line.
         if (ids.Count > 1) Status = Loc.T("presets.appliedMany", new Dictionary<string, object> { ["name"] = doc.Name, ["frames"] = Project.FramesCount(ids.Count) });
@@ -187,7 +187,7 @@ public sealed partial class AppModel {
         var doc = ps.Make(id ?? PresetSchema.Slug(title), title, own, blocks, notes);
         // Holds the old bytes of a user preset with this id. It is null for a new id or a
         // built-in, and then undo trashes the new file instead.
-        var before = ps.Entry(doc.Id) is { Builtin: false } e0 && e0.Path is {} bp && File.Exists(bp) ? File.ReadAllBytes(bp) : null;
+        var before = ps.Entry(doc.Id) is { Builtin: false } entry && entry.Path is {} bp && File.Exists(bp) ? File.ReadAllBytes(bp) : null;
         string path;
         try { path = ps.Write(doc); }
         catch (IOException ex) { Status = Loc.T("preset.saveFailed", new Dictionary<string, object> { ["error"] = ex.Message }); return null; }

@@ -450,7 +450,7 @@ public sealed partial class AppModel {
         Project.Filter = f;
         // Outside the develop screen a cursor on a frame the filter hides
         // moves to the nearest shown frame, or the first one.
-        if (Cursor is {} c && Project.Frame(c) is {} f2 && !Marks.Includes(f, f2.Mark) && Screen != ScreenKind.Develop)
+        if (Cursor is {} c && Project.Frame(c) is {} frame && !Marks.Includes(f, frame.Mark) && Screen != ScreenKind.Develop)
             _cursor = NearestVisibleId(c) ?? Project.VisibleFrames.FirstOrDefault()?.Id;
         // A cursor that is still null goes to the first shown frame. It stays null only when
         // nothing is shown.

@@ -84,7 +84,7 @@ public sealed class Exporter
                 foreach (var job in jobs)
                 {
                     if (_cancel) break;
-                    var jt0 = DateTime.UtcNow;
+                    var started = DateTime.UtcNow;
                     int at = count + 1;   // copied: the callback may run after count has moved on
                     Post(() => { Progress = Loc.T("export.progressFrame", new Dictionary<string, object?> { ["n"] = at, ["total"] = jobs.Count, ["name"] = job.Stem }); Task_.CurrentName = job.Stem; Task_.FrameFraction = 0.1; Changed?.Invoke(); });
                     var master = Path.Combine(dir, job.Stem + ".jpg");
@@ -102,7 +102,7 @@ public sealed class Exporter
                     count++;
                     // Raised on the worker thread, not through the UI context.
                     FrameWritten?.Invoke();   // after the last byte
-                    double dt = (DateTime.UtcNow - jt0).TotalSeconds;
+                    double dt = (DateTime.UtcNow - started).TotalSeconds;
                     // Copied per frame so the posted callback reports this frame's count, not a
                     // later value of count.
                     int n = count;
@@ -111,13 +111,13 @@ public sealed class Exporter
                         Progress = Loc.T(job.RenderOptions == null ? "export.doneOriginal" : "export.doneFrame", new Dictionary<string, object?> { ["n"] = n, ["total"] = jobs.Count, ["name"] = job.Stem, ["sec"] = Fmt.Number(dt, 1) });
                         Task_.Done = n; Task_.FrameFraction = 0;
                         Task_.FrameTimes.Add(dt);
-                        var f2 = _model.Project.Frame(job.Id);
+                        var frame = _model.Project.Frame(job.Id);
                         // A frame is marked exported only if it still exists and its effective
                         // process still matches the key captured in Prepare. Frames edited during
                         // the export, and originals written unchanged, stay unmarked.
-                        if (f2 != null && Key(_model.Project.EffectiveProcess(f2)) == job.ProcessKey && job.RenderOptions != null)
+                        if (frame != null && Key(_model.Project.EffectiveProcess(frame)) == job.ProcessKey && job.RenderOptions != null)
                         {
-                            f2.ExportedAt = DateTime.UtcNow; f2.ExportedName = Path.GetFileName(master);
+                            frame.ExportedAt = DateTime.UtcNow; frame.ExportedName = Path.GetFileName(master);
                             _model.Notify();
                         }
                         Changed?.Invoke();
@@ -242,8 +242,8 @@ public sealed class Exporter
         if (opt.Scale < 0.999)
         {
             var (ow, oh) = ExportMath.Scaled(img.Width, img.Height, opt.Scale);
-            var (rw, rh, ro2) = Native.Resize(src, img.Width, img.Height, ow, oh);
-            ExportMath.WriteJpeg(master, ro2, rw, rh, ExportMath.JpegQuality, job.Meta);
+            var (rw, rh, resized) = Native.Resize(src, img.Width, img.Height, ow, oh);
+            ExportMath.WriteJpeg(master, resized, rw, rh, ExportMath.JpegQuality, job.Meta);
         }
         else ExportMath.WriteJpeg(master, src, img.Width, img.Height, ExportMath.JpegQuality, job.Meta);
         Post(() => { var t = Task_; if (t != null) t.FrameFraction = opt.Social ? 0.75 : 0.95; Changed?.Invoke(); });

@@ -346,8 +346,8 @@ public sealed class FrameRender : IDisposable
             // Anything not current or not Done returns its image. Only a failure on the current
             // ticket is surfaced; a stale run is dropped silently.
             if (ticket != _ticket || o == null) { o?.Image?.Dispose();
-                if (ticket == _ticket && outcome is KeyedRenderer.Outcome.Failed f2)
-                { Failure = RenderFailure.Of(f2.Error); Changed?.Invoke(); }
+                if (ticket == _ticket && outcome is KeyedRenderer.Outcome.Failed failed)
+                { Failure = RenderFailure.Of(failed.Error); Changed?.Invoke(); }
                 return; }    // a failure surfaces; a stale run is just an old run finishing
             Failure = null;
             // The snapshot copies the image's pixels, or takes the plain buffer when there is no
